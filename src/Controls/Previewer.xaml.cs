@@ -1,0 +1,425 @@
+#nullable enable
+using System;
+using System.Drawing;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using Microsoft.Web.WebView2.Core;
+using Newtonsoft.Json;
+using WebSurge.Core;
+using WebSurge.Windows;
+using Westwind.Utilities;
+using Clipboard = System.Windows.Clipboard;
+using MessageBox = System.Windows.MessageBox;
+using Point = System.Windows.Point;
+using UserControl = System.Windows.Controls.UserControl;
+
+namespace WebSurge.Controls
+{
+    /// <summary>
+    /// Interaction logic for Previewer.xaml
+    /// </summary>
+    public partial class Previewer : UserControl
+    {
+        public string? Url { get; set; }
+
+        public string? HttpVersion { get; set; }
+
+        public string? HtmlPagePath { get; set; }
+
+
+        public HttpRequestData? RequestToRender { get; set; }
+
+        public RequestCallbackInterop JsCallbacks { get; set; } = new RequestCallbackInterop();
+
+        public PreviewerWebViewHandler? WebViewHandler { get; set; }
+
+        
+        public AppModel AppModel { get; set; }
+
+        public Action? WebViewInitialized { get; set; }
+
+        /// <summary>
+        /// Flag set to true when the WebView2 instance has finished initializing.
+        /// </summary>
+        public bool IsWebViewInitialized { get; set; }
+
+        /// <summary>
+        /// Indicates that this previewer has been rendered into the SavedRequestWindow.
+        /// </summary>
+        public bool IsSavedRequestWindow { get; set; } = false;
+
+        public Previewer()
+        {
+            InitializeComponent();
+            Loaded += Previewer_Loaded;
+            var parentWindow = WindowUtilities.FindAnchestor<Window>(this);
+            IsSavedRequestWindow = parentWindow is SavedRequestWindow;
+        }
+
+        private void Previewer_Loaded(object sender, RoutedEventArgs e)
+        {
+            AppModel = AppModel.Current;
+            this.DataContext = this;
+
+            if (WebViewHandler == null)
+            {
+                WebViewHandler = new PreviewerWebViewHandler(AppModel.Current.Window, this);
+            }
+        }
+    }
+
+    public class PreviewerModel
+    {
+        public string RequestHttpProtocolVersion { get; set; }
+
+        public string RequestHeaders { get; set; }
+
+
+        public string RequestContent { get; set; }
+
+
+        public string ResponseHeaders { get; set; }
+
+        public string ResponseContent { get; set; }
+
+        public string ResponseContentType { get; set; }
+
+        public string StatusCode { get; set; }
+
+        public string StatusDescription { get; set; }
+
+        /// <summary>
+        /// The Response Length *formatted* for display.
+        /// Use ResponseRawContentLength for the length in bytes as
+        /// the raw value.
+        /// </summary>
+        public string ResponseLength { get; set; }
+
+        public long ResponseRawContentLength { get; set; }
+
+        public bool StatusWarning { get; set; }
+
+        public string ErrorMessage { get; set; }
+
+        public string TimeTakenMs { get; set; }
+
+        public string TimeToFirstByteMs { get; set; }
+
+        public string HttpVerb { get; set; } = "GET";
+
+        public string Url { get; set; } = string.Empty;
+
+        public bool IsResult { get; set; }
+
+        public bool CanEditUrl { get; set; }
+
+        public bool CanEditHeaders { get; set; }
+
+        public bool CanEditContent { get; set; }
+
+        public string ResponseHttpProtocolVersion { get; set; } = "1.1";
+
+        public string RequestContentType { get; set; } = "json";
+
+        /// <summary>
+        /// When true the request can't be edited.
+        /// </summary>
+        public bool IsReadOnly { get; set; }
+
+        /// <summary>
+        /// Builds the display model from a request. Edit rights depend on whether it is a result
+        /// and on the active request.
+        /// </summary>
+        public static PreviewerModel IntializeFromRequest(HttpRequestData request, AppModel appModel)
+        {
+            var model = new PreviewerModel();
+
+            model.Url = request.Url;
+            // Headers are trimmed at the end so the editor shows no trailing blank lines.
+            model.RequestHeaders = request.ToRequestHttpHeader(true, true, true, null)?.TrimEnd();
+            // The request protocol comes from the stress tester options, while the response
+            // protocol comes from the request itself.
+            model.RequestHttpProtocolVersion = appModel.StressTester.Options.HttpProtocolVersion;
+            model.ResponseHttpProtocolVersion = request.HttpProtocolVersion;
+            model.RequestContentType = request.GetSimplifiedContentType(request.RequestContentType);
+            model.HttpVerb = request.HttpVerb;
+            model.RequestContent = request.GetFormattedContent(request.GetRequestContentAsString(), model.RequestContentType);
+
+            model.ResponseHeaders = request.ResponseHeaders?.TrimEnd();
+            model.ResponseContentType = request.GetSimplifiedContentType(request.GetResponseHeader("content-type"));
+            model.ResponseContent = request.GetFormattedContent(request.GetResponseContentAsString(),
+                    model.ResponseContentType);
+
+            model.StatusCode = request.StatusCode;
+            model.StatusDescription = request.StatusDescription;
+
+            // Status codes are compared as strings, so "404" and "500" both count as 400 or above
+            // and set the warning. An empty code leaves the warning false.
+            if (!string.IsNullOrEmpty(model.StatusCode))
+                model.StatusWarning = request.StatusCode.CompareTo("400") > -1;
+
+            model.ErrorMessage = request.ErrorMessage;
+            model.IsResult = request.IsResult;
+
+            // The "n0" format adds group separators and drops decimals, so 1234.6 becomes
+            // "1,235ms" in a culture that uses commas.
+            model.TimeTakenMs = request.TimeTakenMs.ToString("n0") + "ms";
+            model.TimeToFirstByteMs = request.TimeToFirstByteMs.ToString("n0") + "ms";
+                       
+            // A length of zero or less leaves ResponseLength null and ResponseRawContentLength at
+            // 0, so nothing is shown for empty bodies.
+            if (request.ResponseLength > 0)
+            {
+                model.ResponseLength = request.ResponseLength.ToString("n0") + " bytes";
+                model.ResponseRawContentLength = request.ResponseLength;
+            }
+
+
+            // A request that isn't a result and isn't read-only is fully editable.
+            if (!model.IsResult && !model.IsReadOnly)
+            {
+                model.CanEditUrl = true;
+                model.CanEditContent = true;
+                model.CanEditHeaders = true;
+            }
+            else if (model.IsResult && appModel.ActiveRequest != null)
+            {
+                // Any "{{" template marker turns editing off for that part, so the edited text
+                // can't replace the template. Null content or null headers also turn editing off.
+                model.CanEditUrl = appModel.ActiveRequest != null && !appModel.ActiveRequest.Url.Contains("{{");
+                model.CanEditContent = appModel.ActiveRequest.RequestContent != null && !appModel.ActiveRequest.RequestContent.Contains("{{");
+
+                var textHeaders = appModel.ActiveRequest.HeadersAsEditText;
+                model.CanEditHeaders = textHeaders != null && !textHeaders.Contains("{{");
+
+            }
+            return model;
+        }
+
+        /// <summary>
+        /// Serializes this model to JSON for
+        /// injecting into the Previewer
+        /// </summary>
+        /// <returns></returns>
+        public string ToJson()
+        {
+            // The serialized JSON is injected into the browser view. Property names here must
+            // match what the page script reads.
+            var TString = JsonSerializationUtils.Serialize(this, false, true, false);
+
+            return TString;
+        }
+
+        public static string xGetSimpleContentTypeString(string? contentType)
+        {
+            string resultType = "text";
+
+            if (string.IsNullOrEmpty(contentType))
+                return resultType;
+
+            // Parameters after ";" are cut off, so "application/json; charset=utf-8" maps to
+            // "json". A ";" at index 0 is kept as is.
+            int at = contentType.IndexOf(";", StringComparison.Ordinal);
+            if (at > 0)
+                contentType = contentType.Substring(0, at);
+
+            if (contentType.StartsWith("application/json"))
+                resultType = "json";
+            else if (contentType == "application/pdf")
+                resultType = "pdf";
+            else if (contentType.StartsWith("text/html"))
+                resultType = "html";
+            else if (contentType.StartsWith("text/xml"))
+                resultType = "xml";
+            else if (contentType == "text/css")
+                resultType = "css";
+            else if (contentType =="text/csv")
+                resultType = "csv";
+            else if (contentType == "text/javascript")
+                resultType = "javascript";
+            else if (contentType == "text/plain")
+                resultType = "text";
+            else if (contentType == "application/xml")
+                resultType = "xml";
+            else if (contentType == "application/x-www-form-urlencoded")
+                resultType = "urlencoded";
+            else if (contentType == "image/jpeg" || contentType == "image/png" || contentType == "image/gif")
+                resultType = "image";
+            else if (contentType == "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet")
+                resultType = "excel";
+            else if (contentType == "application/vnd.openxmlformats-officedocument.wordprocessingml.document")
+                resultType = "word";
+            else
+                resultType = contentType;
+
+            return resultType;
+        }
+    }
+
+    /// <summary>
+    /// Instance that is returned to the browser when
+    /// a link was clicked as part of the HTML document
+    /// </summary>
+    public class RequestCallbackInterop
+    {
+
+        /// <summary>
+        /// This always returns "OK", even on an empty url or a failure. Errors are only shown on
+        /// the status bar.
+        /// </summary>
+        public string NavigateLink(string url)
+        {
+            if (string.IsNullOrEmpty(url))
+                return "OK";
+
+            try
+            {
+                // Fixup runs before opening, so relative links from the page can resolve against
+                // the site.
+                url = AppModel.Current.StressTester.FixupUrl(url);
+                Westwind.Utilities.ShellUtils.OpenUrl(url);
+                
+            }
+            catch (Exception ex)
+            {
+                AppModel.Current.Window.Statusbar.ShowStatusError($"Couldn't navigate Url: {ex.Message}");
+            }
+
+            return "OK";
+        }
+
+        /// <summary>
+        /// Run a new request based on the content and headers
+        /// </summary>
+        /// <returns></returns>
+        public Task RunRequest()
+        {
+            // The command runs synchronously. The task returned is already complete.
+            AppModel.Current.Commands.Session.TestRequestCommand.Execute(null);
+
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// When rawRequest is true, unformatted text is returned. When isResponse is true, the text
+        /// comes from ActiveResult instead of ActiveRequest.
+        /// </summary>
+        public string GetContent(bool rawRequest, bool isResponse)
+        {
+
+            if (!isResponse)
+            { 
+                if (rawRequest)
+                    return AppModel.Current.ActiveRequest.RequestContent;
+
+                return AppModel.Current.ActiveRequest.GetFormattedContent(
+                            AppModel.Current.ActiveRequest.RequestContent,
+                            AppModel.Current.ActiveRequest.GetSimplifiedContentType(AppModel.Current.ActiveRequest.RequestContentType));
+            }
+            else
+            {
+                if (rawRequest)
+                    return AppModel.Current.ActiveResult.ResponseContent?.Trim();
+
+                return AppModel.Current.ActiveResult.GetFormattedContent(AppModel.Current.ActiveResult.ResponseContent?.Trim(),
+                    AppModel.Current.ActiveResult.GetSimplifiedContentType());
+            }
+        }
+
+
+        public void UpdateFromEditor(string content, string documentId, bool isResult = false)
+        {
+            // An "ERROR: " line from the editor has its message text removed up to the first
+            // newline before the content is stored.
+            if (!string.IsNullOrEmpty(content) && content.StartsWith("ERROR: "))
+            {
+                var errorMessage = StringUtils.ExtractString(content, "ERROR: ", "\n");
+                if (!string.IsNullOrEmpty(errorMessage))
+                    content = content.Replace(errorMessage, "");
+            }
+
+            var request = AppModel.Current.ActiveRequest;
+
+            // Url and HttpVerb are checked with separate ifs, not else-if. Only one documentId
+            // matches anyway, so the order doesn't matter.
+            if (documentId == "Url")
+            {
+                if (string.IsNullOrEmpty(content))
+                    request.Url = string.Empty;
+                else
+                {
+                    request.Url = content;
+                    if(!string.IsNullOrEmpty(AppModel.Current.StressTester.Options.SiteBaseUrl))
+                        request.Url = request.Url.Replace(AppModel.Current.StressTester.Options.SiteBaseUrl, string.Empty);
+                }
+
+            }
+            if (documentId == "HttpVerb")
+            {
+                // An empty verb returns early and leaves the request unchanged.
+                if (string.IsNullOrEmpty(content))
+                    return; // shouldn't happen but we've seen mistry HTTP verbs with empty values
+                else
+                    request.HttpVerb = content;
+            }
+            if (documentId == "RequestHeaders")
+            {
+                request.ParseHttpHeaders(content);
+            }
+            else if (documentId == "RequestContent")
+            {
+                var contentType = request.GetSimplifiedContentType(request.RequestContentType);
+
+                // if posted from a result window
+                // we need to convert urlencoded content
+                if (contentType == "urlencoded" && content.Trim().Contains("\n"))
+                {
+                    var lines = StringUtils.GetLines(content);  // from html editor
+
+                    var sb = new StringBuilder();
+                    foreach (var line in lines)
+                    {
+                        // Only the text before and after the first "=" is kept. Values are
+                        // url-encoded, so "name=a b" becomes "name=a+b".
+                        var parts = line.Split("=");
+                        if (parts.Length == 0)
+                            continue;
+
+                        // A line without "=" becomes "key=" with an empty value.
+                        if (parts.Length == 1)
+                            sb.Append(parts[0] + "=");
+                        else
+                            sb.Append(parts[0] + "=" + WebUtility.UrlEncode(parts[1]));
+
+                        sb.Append("&");
+                    }
+
+                    // Removes the trailing "&" left by the loop, so "a=1\nb=2" ends up as
+                    // "a=1&b=2".
+                    if (sb.Length > 0)
+                        sb.Length--;
+
+                    content = sb.ToString();
+                }
+
+                // Content is trimmed on save. Null content stays null.
+                AppModel.Current.ActiveRequest.RequestContent = content?.Trim();
+            }
+        }
+
+        public void OnRequestHeaderContextMenu(string id = "PreviewRequestHeaders")
+        {
+            var editor = AppModel.Current.Window.RequestEditor;
+            // Only the header and content editors open the context menu. The default id does
+            // nothing.
+            if (id == "RequestHeaders" || id == "RequestContent")
+                editor.OnContextMenuOpeningFromBrowser(editor.TextHeaders, null);
+        }
+
+    }
+}

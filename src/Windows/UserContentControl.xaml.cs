@@ -1,0 +1,149 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using WebSurge.Core;
+
+namespace WebSurge.Windows
+{
+    public partial class UserContentControl : UserControl
+    {
+        public UserContentModel Model { get; set; }
+      
+        public UserContentControl()
+        {
+            InitializeComponent();
+            Loaded += UserContent_Loaded;
+        }
+
+        /// <summary>
+        /// The model is built on Loaded rather than in the constructor because the owning
+        /// UsersWindow can only be found once the control is in the visual tree.
+        /// </summary>
+        private void UserContent_Loaded(object sender, RoutedEventArgs e)
+        {
+            Model = new UserContentModel
+            {
+                Window = WindowUtilities.FindAnchestor<Window>(this) as UsersWindow,
+            };
+            DataContext = Model;
+        }
+
+        /// <summary>
+        /// Model is only assigned in the Loaded handler, so this must not be called before the
+        /// control has loaded.
+        /// </summary>
+        public void UpdateModel(UserEntry user)
+        {
+            Model.User = user;
+
+            DataContext = Model;
+
+            // Selection is deferred to idle priority so the list has generated its items from the
+            // new user before index 0 is chosen.
+            if (UrlList.SelectedIndex == -1)
+                Dispatcher.Invoke<int>(() => UrlList.SelectedIndex = 0, DispatcherPriority.ApplicationIdle);
+        }
+
+        /// <summary>
+        /// Force an update between the model and the objects.
+        /// </summary>
+        public void RebindModel()
+        {
+            DataContext = null;
+            DataContext = Model;
+        }
+
+        private void HttpFormVariableList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var user = UrlList.SelectedItem as HttpFormEntry;
+            if (user == null)
+                return;
+
+            Model.SelectedHttpFormEntry = user;
+        }
+
+        private void UrlDeleteButton_Click(object sender, RoutedEventArgs e)
+        {
+            var user = UrlList.SelectedItem as HttpFormEntry;
+            if (user == null)
+                return;
+
+            Model.User.HttpForms.Remove(user);
+            RebindModel();
+        }
+
+        #region Url Variables
+
+        /// <summary>
+        /// Add a new Url variable to the list
+        /// </summary>
+        private void ButtonAddNewUrl_Click(object sender, RoutedEventArgs e)
+        {
+            if (Model.User == null)
+            {
+                Model.Window?.StatusBar?.ShowStatusError("No user selected yet. Create a new user or select one from the list.");
+                return;
+            }
+
+            var urlEntry = new HttpFormEntry();
+            Model.User.HttpForms.Add(urlEntry);
+
+            RebindModel();
+
+            // Runs at idle priority so the rebound list contains the new entry before it is
+            // selected and the Url box focused.
+            Dispatcher.Invoke(() =>
+            {
+                UrlList.SelectedItem = urlEntry;
+                TextHttpFormEntryUrl.Focus();
+            }, DispatcherPriority.ApplicationIdle);
+        }
+
+        #endregion
+
+        private void ButtonAddFormVariable_Click(object sender, RoutedEventArgs e)
+        {
+            if (Model.User == null)
+            {
+                Model.Window?.StatusBar?.ShowStatusError("No user selected yet. Create a new user or select one from the list.");
+                return;
+            }
+
+            if (Model.SelectedHttpFormEntry == null)
+            {
+                Model.Window?.StatusBar?.ShowStatusError("No Http Form has been created yet. Please create a new form first.");
+                return;
+            }
+
+            var formVariable = new HttpFormVariable();
+            Model.SelectedHttpFormEntry.FormVariables.Add(formVariable);
+
+            RebindModel();
+
+            Dispatcher.Invoke(() => FormVariableList.SelectedItem = formVariable, DispatcherPriority.ApplicationIdle);
+        }
+
+        private void ButtonFormVarDelete_Click(object sender, RoutedEventArgs e)
+        {
+            var button = sender as Button;
+            if (button == null)
+                return;
+
+            var variable = button.DataContext as HttpFormVariable;
+            if (variable == null)
+                return;
+
+            // The index is read before removal so the selection can be restored against the
+            // shortened list.
+            var index = FormVariableList.SelectedIndex;
+            
+            Model.SelectedHttpFormEntry.FormVariables.Remove(variable);
+
+            RebindModel();
+
+            if (index >= Model.SelectedHttpFormEntry.FormVariables.Count)
+                FormVariableList.SelectedIndex = index;
+        }
+    }
+}
