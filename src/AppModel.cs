@@ -21,7 +21,7 @@ using System.IO;
 
 namespace WebSurge
 {
-    public class AppModel : INotifyPropertyChanged
+    public partial class AppModel : INotifyPropertyChanged
     {
         /// <summary>
         /// Assigned by the constructor; each new AppModel replaces the previous one.
@@ -31,25 +31,6 @@ namespace WebSurge
         public WebSurgeConfiguration Configuration { get; set; }
 
         public MainWindow Window { get; set; }
-
-        public string Title
-        {
-            get
-            {
-                // Built fresh on each read. For example, FileName "C:\t\api.websurge" yields
-                // "api.websurge - " followed by the product title. Only FileName changes raise a
-                // notification for it.
-                string title = "Brightfield WebSurge " + wsApp.GetVersionForDisplay();
-                if (!UnlockKey.IsUnlocked)
-                    title += " (unregistered)";
-
-
-                if (!string.IsNullOrEmpty(FileName))
-                    title = Path.GetFileName(FileName) + " - " + title;
-
-                return title;
-            }
-        }
 
         public AppCommands Commands { get; set; }
 
@@ -200,19 +181,6 @@ namespace WebSurge
         private HttpRequestData _activeRequest = new HttpRequestData();
         private HttpRequestData _activeResult = new HttpRequestData();
 
-        internal AppModel(MainWindow window)
-        {
-            Current = this;
-
-            Configuration = wsApp.Configuration;
-
-            Window = window;
-            Commands = new AppCommands();
-
-            StressTester = new StressTester();
-
-
-        }
 
 
         public event PropertyChangedEventHandler PropertyChanged;
