@@ -120,7 +120,7 @@ public class FormsEditorModel : INotifyPropertyChanged
         {
             string boundary = ContentTypes.GetContentBoundary(Request.RequestContentType, false);
 
-            Request.RequestContent = Utilities.FormContentParser.GetStringFromMultipartFormVariables(FormVariables.ToList(),
+            Request.RequestContent = Core.Utilities.FormContentParser.GetStringFromMultipartFormVariables(FormVariables.ToList(),
                 Encoding.UTF8, boundary);
         }
     }

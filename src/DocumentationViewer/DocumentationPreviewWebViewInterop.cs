@@ -51,7 +51,7 @@ namespace WebSurge.DocumentationViewer
         {
             // Arguments reach scrollToPragmaLine by position, so their order here must match that
             // script function's parameter list.
-            await Invoke("scrollToPragmaLine", editorLineNumber, headerId, noScrollTimeout, noScrollTopAdjustment);
+            await Invoke("scrollToPragmaLine", editorLineNumber, headerId, updateCodeBlocks, noScrollTimeout, noScrollTopAdjustment);
         }
 
     }

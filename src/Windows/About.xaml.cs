@@ -16,8 +16,6 @@ using System.Windows.Threading;
 using MahApps.Metro.Controls;
 using WebSurge.Licensing;
 using Westwind.Utilities;
-using Westwind.WebView;
-using Westwind.Utilities.Logging;
 using WebSurge.Core;
 
 namespace WebSurge.Windows;

@@ -16,7 +16,6 @@ using MahApps.Metro.Controls;
 using Newtonsoft.Json.Linq;
 using WebSurge._Classes.Utilities;
 using Westwind.Utilities;
-using Westwind.WebView;
 using Timer = System.Timers.Timer;
 using WebSurge.Core;
 
