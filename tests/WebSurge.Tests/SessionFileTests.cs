@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using WebSurge.Core;
+using WebSurge.Core.Support;
 using Xunit;
 
 namespace WebSurge.Tests

@@ -3,8 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using WebSurge.Core;
 
-namespace WebSurge.Core
+namespace WebSurge.Core.Support
 {
     /// <summary>
     /// Reads and writes Visual Studio .http files: @name = value variables, and requests
