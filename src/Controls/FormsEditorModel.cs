@@ -7,7 +7,7 @@ using System.Text;
 using System.Collections.ObjectModel;
 using System.Net;
 using WebSurge.Core;
-using WebSurge.Core.Annotations;
+using WebSurge.Annotations;
 
 
 namespace WebSurge.Controls;

@@ -6,7 +6,6 @@ using WebSurge.Core;
 using System.Linq;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using MahApps.Metro.Controls.Dialogs;
 using MahApps.Metro.Controls;
 using ControlzEx.Theming;
 using MessageBox = System.Windows.MessageBox;

@@ -4,7 +4,7 @@ namespace WebSurge.Windows
     using System.Runtime.CompilerServices;
     using System.Windows;
     using WebSurge.Core;
-    using WebSurge.Core.Annotations;
+    using WebSurge.Annotations;
 
     /// <summary>
     /// Model for loading external users data
