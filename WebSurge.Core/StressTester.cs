@@ -100,10 +100,11 @@ namespace WebSurge.Core
         public void AssignUsers()
         {
             ThreadUsers = null;
-            if (!Options.UseCustomUsers || Options.Users == null || Options.Users.Count == 0)
+            var users = Options.Users?.Where(u => u.IsActive).ToList();
+            if (!Options.UseCustomUsers || users == null || users.Count == 0)
                 return;
             ThreadUsers = Enumerable.Range(0, Math.Max(Options.ThreadCount, 1))
-                .Select(i => Options.Users[i % Options.Users.Count])
+                .Select(i => users[i % users.Count])
                 .ToList();
         }
 

@@ -9,6 +9,9 @@ namespace WebSurge.Core
     {
         public string Id { get; set; }
 
+        /// <summary>Inactive users are not assigned to load test threads</summary>
+        public bool IsActive { get; set; } = true;
+
         /// <summary>
         /// Extra headers, as "Name: value" lines
         /// </summary>

@@ -22,6 +22,8 @@ namespace WebSurge.Utilities
 
         public void Execute(object parameter) => _execute?.Invoke(parameter, this);
 
+        public void Execute() => Execute(null);
+
         public event EventHandler CanExecuteChanged
         {
             add => CommandManager.RequerySuggested += value;

@@ -147,15 +147,18 @@ namespace Westwind.Utilities
 
     public static class HtmlUtils
     {
-        /// <summary>Decodes base64 data, with or without a data: URL prefix.</summary>
-        public static byte[] EmbeddedBase64ToBinary(string base64)
+        /// <summary>Decodes a data: URL ("data:image/png;base64,...") into its bytes and content type.</summary>
+        public static (byte[] Content, string ContentType) EmbeddedBase64ToBinary(string dataUrl)
         {
-            if (string.IsNullOrEmpty(base64))
-                return null;
-            int idx = base64.IndexOf("base64,", StringComparison.Ordinal);
-            if (idx > -1)
-                base64 = base64.Substring(idx + 7);
-            return Convert.FromBase64String(base64.Trim());
+            if (string.IsNullOrEmpty(dataUrl))
+                return (null, null);
+            int idx = dataUrl.IndexOf(";base64,", StringComparison.Ordinal);
+            if (idx < 0)
+                return (Convert.FromBase64String(dataUrl.Trim()), null);
+            var contentType = dataUrl.Substring(0, idx);
+            if (contentType.StartsWith("data:"))
+                contentType = contentType.Substring(5);
+            return (Convert.FromBase64String(dataUrl.Substring(idx + 8).Trim()), contentType);
         }
     }
 
