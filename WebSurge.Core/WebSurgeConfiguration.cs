@@ -82,5 +82,8 @@ namespace WebSurge.Core
     public class ApplicationUpdateSettings
     {
         public bool IgnoreWebViewVersionMismatch { get; set; }
+
+        /// <summary>When the last check for a new version ran</summary>
+        public DateTime LastUpdateCheck { get; set; }
     }
 }

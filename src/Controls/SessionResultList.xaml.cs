@@ -72,7 +72,7 @@ public partial class SessionResultList : UserControl
         Model.AppModel.HasSessionResults = true;
     }
 
-    public void ClearResults()
+    public void ClearResults(bool allowAppend = false)
     {
         Model.ResultList = new List<HttpRequestData>();
         // Leaves the results tabs when they are showing so no tab is left displaying cleared

@@ -13,7 +13,6 @@ using Microsoft.Win32;
 using Westwind.WebView.Wpf;
 using WebSurge.Core;
 using WebSurge.Support;
-using WebSurge.Util;
 using Westwind.Wpf.Statusbar;
 
 namespace WebSurge.Windows
@@ -44,7 +43,7 @@ namespace WebSurge.Windows
             // must be created after it.
             Status = new StatusbarHelper(StatusText, StatusIcon);
 
-            App.SetThemeWindowOverride(this, noFade: false);
+            App.SetThemeWindowOverride(this);
         }
 
         private void ButtonImport_Click(object sender, RoutedEventArgs e)

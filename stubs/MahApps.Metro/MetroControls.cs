@@ -15,6 +15,10 @@ namespace MahApps.Metro.Controls
     {
         public WindowCommands RightWindowCommands { get; set; }
 
+        /// <summary>Title bar colors: a plain window has no custom title bar, so they are only kept</summary>
+        public System.Windows.Media.Brush WindowTitleBrush { get; set; }
+        public System.Windows.Media.Brush NonActiveWindowTitleBrush { get; set; }
+
         protected override void OnContentChanged(object oldContent, object newContent)
         {
             base.OnContentChanged(oldContent, newContent);

@@ -47,6 +47,22 @@ namespace Westwind.Utilities
                 : source.Substring(contentStart, end - contentStart);
         }
 
+        /// <summary>Index of the nth occurrence of value counted from the end (1 is the last), or -1</summary>
+        public static int LastIndexOfNth(this string text, string value, int nth = 1,
+            StringComparison comparison = StringComparison.CurrentCulture)
+        {
+            int idx = text?.Length ?? 0;
+            for (int i = 0; i < nth; i++)
+            {
+                if (idx <= 0)
+                    return -1;
+                idx = text.LastIndexOf(value, idx - 1, comparison);
+                if (idx < 0)
+                    return -1;
+            }
+            return idx;
+        }
+
         public static string[] GetLines(string text) =>
             text == null ? Array.Empty<string>() : text.Replace("\r\n", "\n").Split('\n');
     }
@@ -54,7 +70,7 @@ namespace Westwind.Utilities
     public static class AsyncUtils
     {
         /// <summary>Runs the task without awaiting it; its exceptions are observed and dropped.</summary>
-        public static void FireAndForget(Task task)
+        public static void FireAndForget(this Task task)
         {
             task?.ContinueWith(t => Debug.WriteLine(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
         }
