@@ -82,6 +82,7 @@ namespace WebSurge.Tests
         [Fact]
         public void FreeVersionRefusesLargerRuns()
         {
+            Assert.False(WebSurge.Licensing.UnlockKey.IsUnlocked);
             var tester = new StressTester();
             var requests = new List<HttpRequestData> { new HttpRequestData { Url = "http://127.0.0.1:1/" } };
 

@@ -1,0 +1,85 @@
+using System.Collections.Generic;
+using System.Linq;
+using WebSurge.Core;
+using WebSurge.Licensing;
+using WebSurge.Windows;
+using Xunit;
+
+namespace WebSurge.Tests
+{
+    public class EditingTests
+    {
+        [Fact]
+        public void RequestCopiedAsTextPastesBack()
+        {
+            var request = new HttpRequestData { Name = "Login", HttpVerb = "POST", Url = "/login", RequestContent = "user=jane&pass=x" };
+            request.AddHeader("Content-Type", ContentTypes.UrlEncodedForm);
+
+            var parser = new SessionParser();
+            var pasted = parser.Parse(parser.ToSessionText(new List<HttpRequestData> { request })).Single();
+
+            Assert.Equal("Login", pasted.Name);
+            Assert.Equal("POST", pasted.HttpVerb);
+            Assert.Equal(request.RequestContent, pasted.RequestContent);
+            Assert.Equal("pass", pasted.GetFormVariables()[1].Key);
+            Assert.NotEqual(request, pasted);
+
+            // raw HTTP text without names pastes too
+            var raw = parser.Parse("GET https://example.org/api HTTP/1.1\r\nAccept: */*\r\n").Single();
+            Assert.Equal("*/*", raw.GetRequestHeaderValue("Accept"));
+        }
+
+        [Fact]
+        public void BasicAuthenticationEncodesAndDecodes()
+        {
+            var model = new BasicAuthenticationWindowModel { Username = "jane", Password = "p:ss" };
+            Assert.Equal("amFuZTpwOnNz", model.EncodedAuth);
+
+            var decoded = new BasicAuthenticationWindowModel { EncodedAuth = "Basic amFuZTpwOnNz" };
+            Assert.Equal("jane", decoded.Username);
+            Assert.Equal("p:ss", decoded.Password);
+
+            var invalid = new BasicAuthenticationWindowModel { EncodedAuth = "not base64!" };
+            Assert.Equal(string.Empty, invalid.Username);
+        }
+
+        [Fact]
+        public void ActiveUsersAreAssignedToThreadsInTurn()
+        {
+            var tester = new StressTester();
+            tester.Options.ThreadCount = 3;
+            tester.Options.UseCustomUsers = true;
+            tester.Options.Users = new List<UserEntry>
+            {
+                new UserEntry { Id = "a", Authorization = "Bearer a" },
+                new UserEntry { Id = "off", IsActive = false },
+                new UserEntry { Id = "b", AuthCookie = "session=b", AdditionalHeaders = "X-Tenant: 7" }
+            };
+
+            tester.AssignUsers();
+
+            Assert.Equal(new[] { "a", "b", "a" }, tester.ThreadUsers.Select(u => u.Id));
+            var request = new HttpRequestData { Url = "/" };
+            var asB = StressTester.ApplyUser(request, tester.ThreadUsers[1]);
+            Assert.Equal("session=b", asB.GetRequestHeaderValue("Cookie"));
+            Assert.Equal("7", asB.GetRequestHeaderValue("X-Tenant"));
+            Assert.Empty(request.Headers);
+
+            tester.Options.UseCustomUsers = false;
+            tester.AssignUsers();
+            Assert.Null(tester.ThreadUsers);
+        }
+
+        [Fact]
+        public void PreviewContentIsFormattedByContentType()
+        {
+            var request = new HttpRequestData();
+            Assert.Equal("json", request.GetSimplifiedContentType("application/problem+json; charset=utf-8"));
+            Assert.Equal("urlencoded", request.GetSimplifiedContentType(ContentTypes.UrlEncodedForm));
+            Assert.Equal("{\r\n  \"a\": 1\r\n}".Replace("\r\n", System.Environment.NewLine),
+                request.GetFormattedContent("{\"a\":1}", "json"));
+            Assert.Equal("a=1 2\r\nb=", request.GetFormattedContent("a=1+2&b=", "urlencoded"));
+            Assert.Equal("{broken", request.GetFormattedContent("{broken", "json"));
+        }
+    }
+}
