@@ -359,6 +359,8 @@ namespace WebSurge.Core
                 AllowAutoRedirect = false,
                 AutomaticDecompression = DecompressionMethods.All
             };
+            if (!string.IsNullOrEmpty(wsApp.Configuration.Proxy))
+                handler.Proxy = new WebProxy(wsApp.Configuration.Proxy);
             return new HttpClient(handler) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         }
 

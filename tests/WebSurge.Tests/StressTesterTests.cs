@@ -105,7 +105,7 @@ namespace WebSurge.Tests
 
             var finished = await Task.WhenAny(run, Task.Delay(5000));
             Assert.Same(run, finished);
-            Assert.NotEmpty(run.Result);
+            Assert.NotEmpty(await run);
             Assert.False(tester.IsRunning);
         }
     }

@@ -13,7 +13,7 @@ public class WebAuthenticationValidator
         return true;
     }
 
-    public string WebSurgeWebBaseUrl { get; set; } = "https://websurgeapi.example";
+    public string WebSurgeWebBaseUrl { get; set; } = WebSurgeUser.BaseUrl.TrimEnd('/');
 
     public async Task<WebSurgeUser> UserTokenVerification(string userToken)
     {
