@@ -15,6 +15,20 @@ namespace WebSurge.Core
         /// </summary>
         public CancellationTokenSource CancelToken { get; set; } = new CancellationTokenSource();
 
+        /// <summary>
+        /// The results that the result list shows for a filter: "Error Results", "Success Results"
+        /// or all of them. Status codes are compared as strings, so "300" and above, or an empty
+        /// or null code, count as errors.
+        /// </summary>
+        public static IEnumerable<HttpRequestData> FilterResults(IEnumerable<HttpRequestData> results, string selection)
+        {
+            if (selection == "Error Results")
+                return results.Where(r => string.IsNullOrEmpty(r.StatusCode) || r.StatusCode.CompareTo("300") >= 0);
+            if (selection == "Success Results")
+                return results.Where(r => r.StatusCode != null && r.StatusCode.CompareTo("300") < 0);
+            return results;
+        }
+
         public TestResultView GetResultReportModel(RequestWriter writer, long timeTakenMs, int threadCount)
         {
             var results = writer.GetResults();

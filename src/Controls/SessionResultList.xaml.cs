@@ -38,13 +38,7 @@ public partial class SessionResultList : UserControl
         ListResults.Items.Clear();
         Model.RequestFilterSelection = selection;
 
-        IEnumerable<HttpRequestData> reqs = results;
-        // Status codes are compared as strings, so "300" and above, or an empty or null code,
-        // count as errors. A code like "99" would also sort as an error.
-        if (selection == "Error Results")
-            reqs = results.Where(r => string.IsNullOrEmpty(r.StatusCode) || r.StatusCode.CompareTo("300") >= 0);
-        else if (selection == "Success Results")
-            reqs = results.Where(r => r.StatusCode != null && r.StatusCode.CompareTo("300") < 0);
+        IEnumerable<HttpRequestData> reqs = ResultsParser.FilterResults(results, selection);
   
         var filteredResults = new ObservableCollection<HttpRequestData>(reqs);
         var filteredCount = filteredResults.Count;

@@ -44,6 +44,28 @@ namespace WebSurge.Tests
         }
 
         [Fact]
+        public void CapturedRequestsSavedWithoutOptionsKeepCurrentOptions()
+        {
+            var captured = new List<HttpRequestData>
+            {
+                new HttpRequestData { HttpVerb = "POST", Url = "https://shop.example/api/cart", RequestContent = "{\"id\":5}", StatusCode = "200" }
+            };
+            captured[0].AddHeader("Content-Type", "application/json");
+
+            var file = Path.GetTempFileName();
+            new SessionParser().Save(captured, file);
+            var tester = new StressTester(new StressTesterConfiguration { ThreadCount = 7 });
+            var opened = tester.ParseSessionFile(file);
+            File.Delete(file);
+
+            var request = Assert.Single(opened);
+            Assert.Equal("https://shop.example/api/cart", request.Url);
+            Assert.Equal("application/json", request.RequestContentType);
+            Assert.Null(request.StatusCode);
+            Assert.Equal(7, tester.Options.ThreadCount);
+        }
+
+        [Fact]
         public void HttpFileImportsAndWrites()
         {
             var text = "@host = http://localhost:5000\n\n### Get orders\nGET {{host}}/orders HTTP/1.1\nAccept: application/json\n\n" +

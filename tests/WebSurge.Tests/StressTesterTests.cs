@@ -80,6 +80,23 @@ namespace WebSurge.Tests
         }
 
         [Fact]
+        public void ResultsFilterSeparatesErrorsFromSuccesses()
+        {
+            var results = new List<HttpRequestData>
+            {
+                new HttpRequestData { Url = "/ok", StatusCode = "200" },
+                new HttpRequestData { Url = "/redirect", StatusCode = "302" },
+                new HttpRequestData { Url = "/missing", StatusCode = "404" },
+                new HttpRequestData { Url = "/closed", StatusCode = null, IsError = true }
+            };
+
+            Assert.Equal(new[] { "/redirect", "/missing", "/closed" },
+                ResultsParser.FilterResults(results, "Error Results").Select(r => r.Url));
+            Assert.Equal(new[] { "/ok" }, ResultsParser.FilterResults(results, "Success Results").Select(r => r.Url));
+            Assert.Equal(4, ResultsParser.FilterResults(results, "All Requests").Count());
+        }
+
+        [Fact]
         public void FreeVersionRefusesLargerRuns()
         {
             Assert.False(WebSurge.Licensing.UnlockKey.IsUnlocked);
