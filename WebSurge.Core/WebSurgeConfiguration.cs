@@ -34,6 +34,9 @@ namespace WebSurge.Core
 
         public List<string> RecentFiles { get; set; } = new List<string>();
 
+        /// <summary>Base URL of the online sign-in and session service</summary>
+        public string OnlineServiceUrl { get; set; } = "https://websurgeapi.example/";
+
         /// <summary>Proxy URL for the application's own web calls</summary>
         public string Proxy { get; set; }
 
@@ -82,6 +85,9 @@ namespace WebSurge.Core
     public class ApplicationUpdateSettings
     {
         public bool IgnoreWebViewVersionMismatch { get; set; }
+
+        /// <summary>Version information of the latest release, as {"version": "x.y.z"}</summary>
+        public string UpdateCheckUrl { get; set; } = wsApp.Urls.WebSiteUrl + "version.json";
 
         /// <summary>When the last check for a new version ran</summary>
         public DateTime LastUpdateCheck { get; set; }

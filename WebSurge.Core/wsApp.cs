@@ -47,6 +47,7 @@ namespace WebSurge.Core
         {
             Directory.CreateDirectory(Configuration.CommonFolder);
             Configuration.Read();
+            WebSurgeUser.BaseUrl = Configuration.OnlineServiceUrl;
             Configuration.UseCount++;
             Configuration.Write();
         }

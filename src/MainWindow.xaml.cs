@@ -114,6 +114,13 @@ namespace WebSurge
             Dispatcher.Invoke(() =>
                 MainContentTabs.SelectedItem = TabRequestEditor,
                 DispatcherPriority.ApplicationIdle);
+
+            // the theme button switches to the other theme
+            ToolButtonAppTheme.CommandParameter = wsApp.Configuration.ApplicationTheme == Themes.Dark ? "Light" : "Dark";
+
+            // the session file (and item) given on the command line
+            if (!string.IsNullOrEmpty(Model.StartupFilename))
+                OpenFile(Model.StartupFilename, startupItem: Model.StartupItem);
         }
 
         protected override void OnClosing(CancelEventArgs e)

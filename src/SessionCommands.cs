@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using WebSurge.Core;
@@ -23,6 +24,8 @@ public class SessionCommands
         NewRequest();
         EditRequest();
         TestRequest();
+        CancelRequest();
+        ResetInteractiveSession();
         PreviewRequest();
         ToggleActive();
         CopyRequestToClipboard();
@@ -80,7 +83,9 @@ public class SessionCommands
             Model.Window.Statusbar.ShowStatusProgress("Sending request " + request.DisplayTitle + "...");
             Model.Window.Previewer.WebViewHandler?.ShowProcessingHeader();
 
-            var result = await Task.Run(() => Model.StressTester.CheckSite(request));
+            _requestCancel = new CancellationTokenSource();
+            var token = _requestCancel.Token;
+            var result = await Task.Run(() => Model.StressTester.CheckSite(request, null, token));
 
             Model.ActiveResult = result;
             Model.Window.Previewer.WebViewHandler?.UpdatePreview(result);
@@ -88,6 +93,33 @@ public class SessionCommands
                 Model.Window.Statusbar.ShowStatusError("Request failed: " + result.ErrorMessage);
             else
                 Model.Window.Statusbar.ShowStatusSuccess($"Request completed: {result.StatusCode} in {result.TimeTakenMs:n0}ms");
+        });
+    }
+
+    private CancellationTokenSource _requestCancel = new CancellationTokenSource();
+
+    public CommandBase CancelRequestCommand { get; set; }
+
+    /// <summary>
+    /// Cancels the request that TestRequestCommand is sending
+    /// </summary>
+    private void CancelRequest()
+    {
+        CancelRequestCommand = new CommandBase((parameter, command) => _requestCancel.Cancel());
+    }
+
+    public CommandBase ResetInteractiveSessionCommand { get; set; }
+
+    /// <summary>
+    /// Forgets the cookies of the requests sent one at a time
+    /// </summary>
+    private void ResetInteractiveSession()
+    {
+        ResetInteractiveSessionCommand = new CommandBase((parameter, command) =>
+        {
+            StressTester.InteractiveSessionCookieContainer = new System.Net.CookieContainer();
+            Model.StressTester.CloseHttpClients();
+            Model.Window.Statusbar.ShowStatusSuccess("Interactive session cookies cleared.");
         });
     }
 

@@ -37,7 +37,7 @@ namespace WebSurge
             try
             {
                 using var client = new HttpClient { Timeout = TimeSpan.FromMilliseconds(timeoutMs) };
-                var json = client.GetStringAsync(wsApp.Urls.WebSiteUrl + "version.json").GetAwaiter().GetResult();
+                var json = client.GetStringAsync(updates.UpdateCheckUrl).GetAwaiter().GetResult();
                 var available = Version.Parse((string) JObject.Parse(json)["version"]);
                 if (available <= _versionType.Assembly.GetName().Version)
                     return false;
