@@ -1,5 +1,6 @@
 // Stand-in for the online session service that WebSurgeUser.BaseUrl points at. It keeps sessions in
 // memory and accepts the bearer tokens it was given; the real sign-in service is not rebuilt.
+// As the licence service's stand-in it refuses every key.
 // Run: dotnet run --project stubs/OnlineSessionServer [port] [token]
 using System;
 using System.Collections.Concurrent;
@@ -55,6 +56,12 @@ namespace OnlineSessionServer
         private void Handle(HttpListenerContext context)
         {
             var request = context.Request;
+            if (request.Url.AbsolutePath.TrimEnd('/') == "/api/license/validate")
+            {
+                Respond(context, 200, new JObject { ["IsValid"] = false, ["Message"] = "The licence key is not valid." });
+                return;
+            }
+
             var auth = request.Headers["Authorization"] ?? string.Empty;
             var token = auth.StartsWith("Bearer ") ? auth.Substring(7) : null;
             if (token == null || !Tokens.TryGetValue(token, out var userId))

@@ -124,6 +124,24 @@ namespace WebSurge.Tests
         }
 
         [Fact]
+        public async Task LicenceKeysAreRefusedAndTheAppStaysLocked()
+        {
+            using var server = new SessionServer(LocalServer.FreePort());
+            var originalBaseUrl = WebSurgeUser.BaseUrl;
+            WebSurgeUser.BaseUrl = server.BaseUrl;
+            try
+            {
+                Assert.False(await WebSurge.Licensing.UnlockKey.ValidateKeyAsync("WSPRO-1234-5678"));
+                Assert.False(string.IsNullOrEmpty(WebSurge.Licensing.UnlockKey.ErrorMessage));
+                Assert.False(WebSurge.Licensing.UnlockKey.IsUnlocked);
+            }
+            finally
+            {
+                WebSurgeUser.BaseUrl = originalBaseUrl;
+            }
+        }
+
+        [Fact]
         public async Task OnlineSessionsWithoutValidTokenGiveAuthenticationError()
         {
             using var server = new SessionServer(LocalServer.FreePort());
