@@ -25,6 +25,13 @@ public class UsersWindowModel : INotifyPropertyChanged
         {
             var action = parameter as string;
             var user = SelectedUser;
+            if (action == "Done" || action == "Save")
+            {
+                if (action == "Save")
+                    AppModel.Commands.File.SaveSessionCommand.Execute(null);
+                Window.Close();
+                return;
+            }
             if (action == "NewUser")
             {
                 user = new UserEntry { Id = "User " + (Users.Count + 1) };
