@@ -46,7 +46,7 @@ namespace WebSurge.Windows
         /// Reset on every sign-in click, so the five-minute limit counts from the latest attempt.
         /// </summary>
         private DateTime _timerStarted = DateTime.Now;
-        public const string UserTokenWebServer = "https://store.vendor.example";
+        public static string UserTokenWebServer => WebSurgeUser.BaseUrl.TrimEnd('/');
 
         public AuthenticationWindow()
         {

@@ -19,6 +19,9 @@ namespace OnlineSessionServer
         private readonly HttpListener _listener = new HttpListener();
         private readonly ConcurrentDictionary<string, JObject> _sessions = new ConcurrentDictionary<string, JObject>();
 
+        /// <summary>Sign-ins completed in the browser: the app's token id and the user token it gets</summary>
+        private readonly ConcurrentDictionary<string, string> _signedInTokenIds = new ConcurrentDictionary<string, string>();
+
         /// <summary>Bearer tokens that are accepted, each with the user id it belongs to</summary>
         public Dictionary<string, string> Tokens { get; } = new Dictionary<string, string>();
 
@@ -37,7 +40,10 @@ namespace OnlineSessionServer
             using var server = new SessionServer(args.Length > 0 ? int.Parse(args[0]) : 5301);
             server.Tokens[args.Length > 1 ? args[1] : "local-token"] = "local-user";
             Console.WriteLine("Online session stand-in on " + server.BaseUrl + " - press Enter to stop");
-            Console.ReadLine();
+            if (Console.IsInputRedirected)
+                System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+            else
+                Console.ReadLine();
         }
 
         private async Task Loop()
@@ -61,6 +67,9 @@ namespace OnlineSessionServer
                 Respond(context, 200, new JObject { ["IsValid"] = false, ["Message"] = "The licence key is not valid." });
                 return;
             }
+
+            if (HandleSignIn(context))
+                return;
 
             var auth = request.Headers["Authorization"] ?? string.Empty;
             var token = auth.StartsWith("Bearer ") ? auth.Substring(7) : null;
@@ -131,6 +140,65 @@ namespace OnlineSessionServer
                     Respond(context, 405, new JObject { ["Message"] = "Method not allowed" });
                     break;
             }
+        }
+
+        /// <summary>
+        /// The sign-in flow: the app opens /account/signin?tokenId=... in the browser, the user
+        /// signs in with a name, and the app polls for the user token and verifies it.
+        /// </summary>
+        private bool HandleSignIn(HttpListenerContext context)
+        {
+            var request = context.Request;
+            var path = request.Url.AbsolutePath.TrimEnd('/');
+            var last = WebUtility.UrlDecode(path.Substring(path.LastIndexOf('/') + 1));
+
+            if (path == "/account/signin")
+            {
+                var tokenId = request.QueryString["tokenId"];
+                string html;
+                if (request.HttpMethod == "POST")
+                {
+                    var name = WebUtility.UrlDecode(new StreamReader(request.InputStream).ReadToEnd().Replace("name=", "").Replace('+', ' ')).Trim();
+                    var userToken = Guid.NewGuid().ToString("N");
+                    Tokens[userToken] = string.IsNullOrEmpty(name) ? "local-user" : name;
+                    _signedInTokenIds[tokenId ?? string.Empty] = userToken;
+                    html = "<p>You're signed in as " + WebUtility.HtmlEncode(Tokens[userToken]) + ". Return to the application.</p>";
+                }
+                else
+                    html = "<form method='post'><p>User name: <input name='name' /> <button>Sign in</button></p></form>";
+
+                var bytes = Encoding.UTF8.GetBytes("<html><body>" + html + "</body></html>");
+                context.Response.ContentType = "text/html";
+                context.Response.OutputStream.Write(bytes);
+                context.Response.Close();
+                return true;
+            }
+            if (path.StartsWith("/api/account/usertokenretrieval/"))
+            {
+                _signedInTokenIds.TryGetValue(last, out var userToken);
+                Respond(context, 200, new JObject { ["userToken"] = userToken });
+                return true;
+            }
+            if (path.StartsWith("/api/authentication/usertokenverification/"))
+            {
+                if (!Tokens.TryGetValue(last, out var userId))
+                    Respond(context, 401, new JObject { ["Message"] = "Invalid or expired token" });
+                else
+                    Respond(context, 200, new JObject
+                    {
+                        ["Token"] = last,
+                        ["Expiration"] = DateTime.UtcNow.AddDays(30),
+                        ["User"] = new JObject { ["Id"] = userId, ["Fullname"] = userId, ["Initials"] = userId.Substring(0, 1).ToUpper() }
+                    });
+                return true;
+            }
+            if (path.StartsWith("/api/authentication/usertokensignout/"))
+            {
+                Tokens.Remove(last);
+                Respond(context, 200, new JObject { ["SignedOut"] = true });
+                return true;
+            }
+            return false;
         }
 
         private static bool CanRead(JObject session, string userId) =>
