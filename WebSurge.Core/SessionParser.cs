@@ -110,6 +110,18 @@ namespace WebSurge.Core
             return request;
         }
 
+        /// <summary>
+        /// Writes the request in the raw HTTP form that ParseRequest reads: request line, headers,
+        /// a blank line and the body
+        /// </summary>
+        public static void AppendRequest(StringBuilder sb, HttpRequestData request)
+        {
+            sb.Append(request.ToRequestHttpHeader(isPretty: false, useRawUrl: true, allHeaders: false));
+            sb.Append("\r\n");
+            if (!string.IsNullOrEmpty(request.RequestContent))
+                sb.Append(request.RequestContent.Trim('\r', '\n') + "\r\n\r\n");
+        }
+
         public string ToSessionText(List<HttpRequestData> requests, StressTesterConfiguration options = null)
         {
             var sb = new StringBuilder();
@@ -123,10 +135,7 @@ namespace WebSurge.Core
                 if (!request.IsActive)
                     copy.AddHeader(InactiveHeader, "1");
 
-                sb.Append(copy.ToRequestHttpHeader(isPretty: false, useRawUrl: true, allHeaders: false));
-                sb.Append("\r\n");
-                if (!string.IsNullOrEmpty(request.RequestContent))
-                    sb.Append(request.RequestContent.Trim('\r', '\n') + "\r\n\r\n");
+                AppendRequest(sb, copy);
                 sb.Append(RequestSeparator + "\r\n\r\n");
             }
 

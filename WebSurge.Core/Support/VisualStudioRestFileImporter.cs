@@ -92,10 +92,7 @@ namespace WebSurge.Core.Support
                 sb.Append("### " + request.Name + "\r\n");
                 var copy = HttpRequestData.Copy(request);
                 copy.Url = StressTester.FixupUrl(request.Url, options?.SiteBaseUrl);
-                sb.Append(copy.ToRequestHttpHeader(isPretty: false, useRawUrl: true, allHeaders: false));
-                sb.Append("\r\n");
-                if (!string.IsNullOrEmpty(request.RequestContent))
-                    sb.Append(request.RequestContent.Trim('\r', '\n') + "\r\n\r\n");
+                SessionParser.AppendRequest(sb, copy);
             }
             File.WriteAllText(fileName, sb.ToString());
         }
