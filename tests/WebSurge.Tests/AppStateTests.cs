@@ -16,6 +16,7 @@ namespace WebSurge.Tests
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "websurge-tests-" + Guid.NewGuid().ToString("N"));
         private readonly WebSurgeConfiguration _original = wsApp.Configuration;
+        private readonly string _originalBaseUrl = WebSurgeUser.BaseUrl;
 
         public AppStateTests()
         {
@@ -31,6 +32,7 @@ namespace WebSurge.Tests
         public void Dispose()
         {
             wsApp.Configuration = _original;
+            WebSurgeUser.BaseUrl = _originalBaseUrl;
             if (Directory.Exists(_folder))
                 Directory.Delete(_folder, true);
         }
@@ -82,84 +84,60 @@ namespace WebSurge.Tests
             using var server = new SessionServer(LocalServer.FreePort());
             server.Tokens["token-1"] = "user-1";
             server.Tokens["token-2"] = "user-2";
-            var originalBaseUrl = WebSurgeUser.BaseUrl;
             WebSurgeUser.BaseUrl = server.BaseUrl;
-            try
-            {
-                wsApp.Configuration.User.AccessToken = "token-1";
-                var parser = new OnlineSessionParser();
-                var requests = new List<HttpRequestData> { new HttpRequestData { Name = "Home", Url = "/" } };
+            wsApp.Configuration.User.AccessToken = "token-1";
+            var parser = new OnlineSessionParser();
+            var requests = new List<HttpRequestData> { new HttpRequestData { Name = "Home", Url = "/" } };
 
-                var saved = await parser.UploadSessionAsync(requests, new StressTesterConfiguration { ThreadCount = 3 },
-                    null, "user-1", "Shop");
-                Assert.NotNull(saved);
-                Assert.False(string.IsNullOrEmpty(saved.Id));
+            var saved = await parser.UploadSessionAsync(requests, new StressTesterConfiguration { ThreadCount = 3 },
+                null, "user-1", "Shop");
+            Assert.NotNull(saved);
+            Assert.False(string.IsNullOrEmpty(saved.Id));
 
-                var list = await parser.GetSessionsForUser("user-1");
-                Assert.Equal("Shop", Assert.Single(list.Sessions).SessionName);
+            var list = await parser.GetSessionsForUser("user-1");
+            Assert.Equal("Shop", Assert.Single(list.Sessions).SessionName);
 
-                var opened = await parser.DownloadAndOpenSessionAsync(saved.Id, "user-1");
-                Assert.Equal("Home", Assert.Single(opened.Requests).Name);
-                Assert.Equal(3, opened.Options.ThreadCount);
+            var opened = await parser.DownloadAndOpenSessionAsync(saved.Id, "user-1");
+            Assert.Equal("Home", Assert.Single(opened.Requests).Name);
+            Assert.Equal(3, opened.Options.ThreadCount);
 
-                var renamed = await parser.UpdateSessionName(new SessionDisplayListItem
-                    { Id = saved.Id, SessionName = "Shop 2", AllowedUsers = "user-2" });
-                Assert.Equal("Shop 2", renamed.SessionName);
+            var renamed = await parser.UpdateSessionName(new SessionDisplayListItem
+                { Id = saved.Id, SessionName = "Shop 2", AllowedUsers = "user-2" });
+            Assert.Equal("Shop 2", renamed.SessionName);
 
-                // the other user sees it as shared
-                wsApp.Configuration.User.AccessToken = "token-2";
-                Assert.Equal(saved.Id, Assert.Single((await parser.GetSessionsForUser("user-2")).SharedSessions).Id);
-                Assert.False(await parser.DeleteSessionAsync(saved.Id));
+            // the other user sees it as shared
+            wsApp.Configuration.User.AccessToken = "token-2";
+            Assert.Equal(saved.Id, Assert.Single((await parser.GetSessionsForUser("user-2")).SharedSessions).Id);
+            Assert.False(await parser.DeleteSessionAsync(saved.Id));
 
-                wsApp.Configuration.User.AccessToken = "token-1";
-                Assert.True(await parser.DeleteSessionAsync(saved.Id));
-                Assert.Empty((await parser.GetSessionsForUser("user-1")).Sessions);
-                Assert.Null(await parser.DownloadAndOpenSessionAsync(saved.Id, "user-1"));
-                Assert.False(parser.IsAuthenticationError);
-            }
-            finally
-            {
-                WebSurgeUser.BaseUrl = originalBaseUrl;
-            }
+            wsApp.Configuration.User.AccessToken = "token-1";
+            Assert.True(await parser.DeleteSessionAsync(saved.Id));
+            Assert.Empty((await parser.GetSessionsForUser("user-1")).Sessions);
+            Assert.Null(await parser.DownloadAndOpenSessionAsync(saved.Id, "user-1"));
+            Assert.False(parser.IsAuthenticationError);
         }
 
         [Fact]
         public async Task LicenceKeysAreRefusedAndTheAppStaysLocked()
         {
             using var server = new SessionServer(LocalServer.FreePort());
-            var originalBaseUrl = WebSurgeUser.BaseUrl;
             WebSurgeUser.BaseUrl = server.BaseUrl;
-            try
-            {
-                Assert.False(await WebSurge.Licensing.UnlockKey.ValidateKeyAsync("WSPRO-1234-5678"));
-                Assert.False(string.IsNullOrEmpty(WebSurge.Licensing.UnlockKey.ErrorMessage));
-                Assert.False(WebSurge.Licensing.UnlockKey.IsUnlocked);
-            }
-            finally
-            {
-                WebSurgeUser.BaseUrl = originalBaseUrl;
-            }
+            Assert.False(await WebSurge.Licensing.UnlockKey.ValidateKeyAsync("WSPRO-1234-5678"));
+            Assert.False(string.IsNullOrEmpty(WebSurge.Licensing.UnlockKey.ErrorMessage));
+            Assert.False(WebSurge.Licensing.UnlockKey.IsUnlocked);
         }
 
         [Fact]
         public async Task OnlineSessionsWithoutValidTokenGiveAuthenticationError()
         {
             using var server = new SessionServer(LocalServer.FreePort());
-            var originalBaseUrl = WebSurgeUser.BaseUrl;
             WebSurgeUser.BaseUrl = server.BaseUrl;
-            try
-            {
-                wsApp.Configuration.User.AccessToken = "expired";
-                var parser = new OnlineSessionParser();
+            wsApp.Configuration.User.AccessToken = "expired";
+            var parser = new OnlineSessionParser();
 
-                Assert.Null(await parser.GetSessionsForUser("user-1"));
-                Assert.True(parser.IsAuthenticationError);
-                Assert.False(string.IsNullOrEmpty(parser.ErrorMessage));
-            }
-            finally
-            {
-                WebSurgeUser.BaseUrl = originalBaseUrl;
-            }
+            Assert.Null(await parser.GetSessionsForUser("user-1"));
+            Assert.True(parser.IsAuthenticationError);
+            Assert.False(string.IsNullOrEmpty(parser.ErrorMessage));
         }
     }
 }
