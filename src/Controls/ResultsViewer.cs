@@ -40,8 +40,8 @@ public class ResultsViewerWebViewHandler
         {
             if (_webBrowser.CoreWebView2 != null)
                 return;
-            var environment = await CoreWebView2Environment.CreateAsync(null,
-                Path.Combine(wsApp.Configuration.CommonFolder, wsApp.Constants.WebViewEnvironmentFolderName));
+            // the environment that App set up for the application's folder
+            var environment = await Westwind.WebView.Wpf.CachedWebViewEnvironment.Current.GetEnvironmentAsync();
             await _webBrowser.EnsureCoreWebView2Async(environment);
             _webBrowser.CoreWebView2.SetVirtualHostNameToFolderMapping("resultshost.example",
                 Path.Combine(wsApp.InitialStartDirectory, "Html"), CoreWebView2HostResourceAccessKind.Allow);
