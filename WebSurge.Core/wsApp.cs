@@ -69,8 +69,7 @@ namespace WebSurge.Core
             return string.IsNullOrEmpty(file) ? null : File.GetLastWriteTime(file).ToString("MMM dd, yyyy");
         }
 
-        public static string GenerateUniqueId(int length = 10) =>
-            Guid.NewGuid().ToString("N").Substring(0, Math.Min(length, 32));
+        public static string GenerateUniqueId(int length = 10) => Westwind.Utilities.DataUtils.GenerateUniqueId(length);
 
         /// <summary>
         /// Appends the message and the exception to WebSurgeErrors.log in the common folder

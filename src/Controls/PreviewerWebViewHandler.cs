@@ -331,7 +331,7 @@ public class PreviewerWebViewHandler
         
         var request = Previewer.RequestToRender;
 
-        PreviewerModel model = PreviewerModel.IntializeFromRequest(request, Model);
+        PreviewerModel model = PreviewerModel.IntializeFromRequest(request, Model.StressTester.Options, Model.ActiveRequest);
 
         model.IsReadOnly = IsReadOnly;
         // Read-only views always render as results.

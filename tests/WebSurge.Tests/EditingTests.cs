@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json.Linq;
+using WebSurge.Controls;
 using WebSurge.Core;
 using WebSurge.Licensing;
 using WebSurge.Windows;
@@ -71,13 +73,34 @@ namespace WebSurge.Tests
         }
 
         [Fact]
-        public void PreviewContentIsFormattedByContentType()
+        public void PreviewShowsJsonAndHtmlResponses()
         {
-            var request = new HttpRequestData();
-            Assert.Equal("json", request.GetSimplifiedContentType("application/problem+json; charset=utf-8"));
-            Assert.Equal("urlencoded", request.GetSimplifiedContentType(ContentTypes.UrlEncodedForm));
-            Assert.Equal("{\r\n  \"a\": 1\r\n}".Replace("\r\n", System.Environment.NewLine),
-                request.GetFormattedContent("{\"a\":1}", "json"));
+            using var server = new LocalServer();
+            var tester = new StressTester();
+            tester.Options.HttpProtocolVersion = "2.0";
+            var request = new HttpRequestData { HttpVerb = "POST", Url = server.BaseUrl + "api", RequestContent = "{\"a\":1}" };
+            request.ParseHttpHeaders("Content-Type: application/json\r\nX-Response-Type: application/problem+json; charset=utf-8");
+
+            var json = JObject.Parse(PreviewerModel.IntializeFromRequest(tester.CheckSite(request), tester.Options, request).ToJson());
+            Assert.Equal("json", (string) json["ResponseContentType"]);
+            Assert.Equal(JObject.Parse("{\"a\":1}").ToString(), (string) json["ResponseContent"]);
+            Assert.Equal("200", (string) json["StatusCode"]);
+            Assert.Equal("2.0", (string) json["RequestHttpProtocolVersion"]);
+            Assert.True((bool) json["IsResult"]);
+            Assert.True((bool) json["CanEditContent"]);
+
+            request.ParseHttpHeaders("X-Response-Type: text/html");
+            request.RequestContent = "<p>{{name}}</p>";
+            var html = PreviewerModel.IntializeFromRequest(tester.CheckSite(request), tester.Options, request);
+            Assert.Equal("html", html.ResponseContentType);
+            Assert.Equal("<p>{{name}}</p>", html.ResponseContent);
+            Assert.Equal("15 bytes", html.ResponseLength);
+            Assert.False(html.CanEditContent);
+
+            var unsent = PreviewerModel.IntializeFromRequest(new HttpRequestData { Url = "/", StatusCode = "404" }, tester.Options, null);
+            Assert.True(unsent.StatusWarning);
+            Assert.True(unsent.CanEditHeaders);
+
             Assert.Equal("a=1 2\r\nb=", request.GetFormattedContent("a=1+2&b=", "urlencoded"));
             Assert.Equal("{broken", request.GetFormattedContent("{broken", "json"));
         }

@@ -8,7 +8,8 @@ using System.Threading.Tasks;
 namespace WebSurge.Tests
 {
     /// <summary>
-    /// An HttpListener on 127.0.0.1 that echoes each request's method, path, X-Test header and body
+    /// An HttpListener on 127.0.0.1 that echoes each request's method, path, X-Test header and body,
+    /// or only the body with the X-Response-Type header as its content type
     /// </summary>
     public sealed class LocalServer : IDisposable
     {
@@ -42,10 +43,11 @@ namespace WebSurge.Tests
                 catch { return; }
 
                 string body = new StreamReader(context.Request.InputStream).ReadToEnd();
-                var bytes = Encoding.UTF8.GetBytes(
+                string responseType = context.Request.Headers["X-Response-Type"];
+                var bytes = Encoding.UTF8.GetBytes(responseType != null ? body :
                     $"{context.Request.HttpMethod} {context.Request.Url.AbsolutePath} {context.Request.Headers["X-Test"]} {body}");
                 context.Response.StatusCode = context.Request.Url.AbsolutePath == "/missing" ? 404 : 200;
-                context.Response.ContentType = "text/plain; charset=utf-8";
+                context.Response.ContentType = responseType ?? "text/plain; charset=utf-8";
                 context.Response.AddHeader("X-Server", "local");
                 context.Response.OutputStream.Write(bytes);
                 context.Response.Close();
