@@ -547,6 +547,12 @@ namespace WebSurge
                 Model.Window.Dispatcher.Invoke(() => Model.Window.StressTesterConfiguration.PropertyListPanel.Children[1].Focus(), DispatcherPriority.ApplicationIdle);
             }
 
+            if (sender == ButtonImportSwagger)
+            {
+                new SwaggerImportWindow { Owner = this }.ShowDialog();
+                return;
+            }
+
             if (sender == MenuSessionUsers)
             {
                 var users = new UsersWindow()
