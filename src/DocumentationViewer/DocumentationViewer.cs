@@ -1,5 +1,10 @@
+using System;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using Markdig;
 using MahApps.Metro.Controls;
 using Microsoft.Web.WebView2.Wpf;
@@ -8,42 +13,98 @@ using WebSurge.Core;
 namespace WebSurge.DocumentationViewer
 {
     /// <summary>
-    /// Shows the session's notes: the Markdown file next to the session file (session.md),
-    /// rendered to HTML
+    /// Edits the session's notes, the Markdown file next to the session file (session.md),
+    /// beside a preview of them rendered to HTML
     /// </summary>
     public class DocumentationViewer : MetroWindow
     {
         public DocumentationPreviewHandler PreviewHandler { get; }
 
+        public DocumentationEditorWebViewHandler EditorHandler { get; }
+
         public WebView2 WebBrowser { get; } = new WebView2();
+
+        public WebView2 EditorBrowser { get; } = new WebView2();
+
+        /// <summary>The notes as last edited</summary>
+        public string Markdown { get; set; }
+
+        public static MarkdownPipeline Pipeline { get; } = new MarkdownPipelineBuilder().UseAdvancedExtensions().UsePragmaLines().Build();
 
         public DocumentationViewer()
         {
             Title = "Session Notes";
-            Width = 800;
+            Width = 1000;
             Height = 700;
-            Content = WebBrowser;
+            Markdown = GetNotesFile() is string file && File.Exists(file) ? File.ReadAllText(file) : string.Empty;
+
+            var saveButton = new Button { Content = "Save Notes", Margin = new Thickness(4), HorizontalAlignment = HorizontalAlignment.Left };
+            saveButton.Click += (s, e) => SaveNotes();
+            var panes = new UniformGrid { Columns = 2 };
+            panes.Children.Add(EditorBrowser);
+            panes.Children.Add(WebBrowser);
+            var layout = new DockPanel();
+            DockPanel.SetDock(saveButton, Dock.Top);
+            layout.Children.Add(saveButton);
+            layout.Children.Add(panes);
+            Content = layout;
 
             PreviewHandler = new DocumentationPreviewHandler(WebBrowser);
             PreviewHandler.JsInterop.DocumentationViewer = this;
+            EditorHandler = new DocumentationEditorWebViewHandler(EditorBrowser, new DocumentationEditorDotnetInterop(this)) { InitialValue = Markdown };
+            WebBrowser.NavigationCompleted += async (s, e) => await UpdatePreview(Markdown, 0);
             Loaded += async (s, e) =>
             {
                 await PreviewHandler.IsInitializedCompletionSource.Task;
-                WebBrowser.NavigateToString("<html><body style=\"font-family: sans-serif\">" + GetNotesHtml() + "</body></html>");
+                WebBrowser.Source = new Uri(Path.Combine(wsApp.InitialStartDirectory, "Html", "DocumentationPreview.html"));
+                await EditorHandler.IsInitializedCompletionSource.Task;
+                EditorBrowser.Source = new Uri(Path.Combine(wsApp.InitialStartDirectory, "Html", "DocumentationEditor.html"));
             };
         }
 
         /// <summary>
-        /// The notes of the open session as HTML
+        /// The notes file of the open session, or null while the session has no file
         /// </summary>
-        public static string GetNotesHtml()
+        public static string GetNotesFile()
         {
             var fileName = AppModel.Current?.FileName;
-            var notesFile = string.IsNullOrEmpty(fileName) ? null : Path.ChangeExtension(fileName, ".md");
-            if (notesFile == null || !File.Exists(notesFile))
-                return "<p>No notes: save a Markdown file next to the session file, with the same name and a .md extension.</p>";
-            return Markdown.ToHtml(File.ReadAllText(notesFile));
+            return string.IsNullOrEmpty(fileName) ? null : Path.ChangeExtension(fileName, ".md");
         }
+
+        /// <summary>
+        /// Renders the notes into the preview and scrolls it to the editor's line
+        /// </summary>
+        public async Task UpdatePreview(string markdown, int lineNo)
+        {
+            Markdown = markdown;
+            await PreviewHandler.JsInterop.UpdateDocumentContent(Markdig.Markdown.ToHtml(markdown ?? string.Empty, Pipeline), lineNo);
+        }
+
+        public void SaveNotes()
+        {
+            var notesFile = GetNotesFile();
+            if (notesFile == null)
+            {
+                MessageBox.Show(this, "Save the session to a file first: the notes are saved next to it.", "Session Notes");
+                return;
+            }
+            File.WriteAllText(notesFile, Markdown);
+            Title = "Session Notes - " + Path.GetFileName(notesFile);
+        }
+    }
+
+    /// <summary>
+    /// Host object of the editor page: the page hands each edit on to the preview
+    /// </summary>
+    [ComVisible(true)]
+    public class DocumentationEditorDotnetInterop
+    {
+        private readonly DocumentationViewer _viewer;
+
+        public DocumentationEditorDotnetInterop(DocumentationViewer viewer) => _viewer = viewer;
+
+        public void UpdatePreview(string markdown, int lineNo) =>
+            _viewer.Dispatcher.InvokeAsync(() => _viewer.UpdatePreview(markdown, lineNo));
     }
 
     /// <summary>
