@@ -97,6 +97,7 @@ namespace WebSurge
             this.Dispatcher.Invoke(FixMonitorPosition);
 
             UnlockKeyUi.Startup();
+            ShowSignedInState();
 
             App.SplashScreen.Close(TimeSpan.FromMilliseconds(100));
             App.SplashScreen = null;
@@ -467,6 +468,16 @@ namespace WebSurge
         }
 
 
+
+        /// <summary>
+        /// Shows the sign-in or the signed-in button, whichever matches the configured user
+        /// </summary>
+        public void ShowSignedInState()
+        {
+            bool signedIn = wsApp.Configuration.User.IsSignedIn;
+            ToolButtonSignedIn.Visibility = signedIn ? Visibility.Visible : Visibility.Collapsed;
+            ToolButtonNotSignedIn.Visibility = signedIn ? Visibility.Collapsed : Visibility.Visible;
+        }
 
         private void ButtonHandler(object sender, RoutedEventArgs e)
         {
