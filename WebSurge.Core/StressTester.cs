@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
+using WebSurge.Core.Utilities;
 using WebSurge.Licensing;
 
 namespace WebSurge.Core
@@ -208,6 +209,24 @@ namespace WebSurge.Core
             if (!string.IsNullOrEmpty(user.AuthCookie))
                 req.AddHeader("Cookie", user.AuthCookie);
             req.ParseHttpHeaders(user.AdditionalHeaders, false);
+
+            // The user's form values replace those of the same name in a form posted to the form's Url
+            foreach (var form in user.HttpForms.Where(f => string.Equals(f.Url, req.Url, StringComparison.OrdinalIgnoreCase)))
+            {
+                var variables = req.GetFormVariables();
+                foreach (var variable in form.FormVariables)
+                {
+                    var existing = variables.FirstOrDefault(v => v.Key == variable.Key);
+                    if (existing == null)
+                        variables.Add(variable);
+                    else
+                        existing.Value = variable.Value;
+                }
+                var contentType = req.RequestContentType ?? ContentTypes.UrlEncodedForm;
+                req.RequestContent = contentType.StartsWith(ContentTypes.MultipartForm, StringComparison.OrdinalIgnoreCase)
+                    ? FormContentParser.GetStringFromMultipartFormVariables(variables, Encoding.UTF8, ContentTypes.GetContentBoundary(contentType))
+                    : FormContentParser.GetStringFromUrlEncodedFormVariables(variables);
+            }
             return req;
         }
 

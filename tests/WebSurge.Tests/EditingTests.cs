@@ -53,7 +53,8 @@ namespace WebSurge.Tests
             tester.Options.UseCustomUsers = true;
             tester.Options.Users = new List<UserEntry>
             {
-                new UserEntry { Id = "a", Authorization = "Bearer a" },
+                new UserEntry { Id = "a", Authorization = "Bearer a", HttpForms = { new HttpFormEntry { Url = "/login",
+                    FormVariables = { new HttpFormVariable { Key = "pass", Value = "a&b" } } } } },
                 new UserEntry { Id = "off", IsActive = false },
                 new UserEntry { Id = "b", AuthCookie = "session=b", AdditionalHeaders = "X-Tenant: 7" }
             };
@@ -66,6 +67,11 @@ namespace WebSurge.Tests
             Assert.Equal("session=b", asB.GetRequestHeaderValue("Cookie"));
             Assert.Equal("7", asB.GetRequestHeaderValue("X-Tenant"));
             Assert.Empty(request.Headers);
+
+            var login = new HttpRequestData { HttpVerb = "POST", Url = "/login", RequestContent = "user=jane&pass=x" };
+            login.AddHeader("Content-Type", ContentTypes.UrlEncodedForm);
+            Assert.Equal("user=jane&pass=a%26b", StressTester.ApplyUser(login, tester.ThreadUsers[0]).RequestContent);
+            Assert.Equal(login.RequestContent, StressTester.ApplyUser(login, tester.ThreadUsers[1]).RequestContent);
 
             tester.Options.UseCustomUsers = false;
             tester.AssignUsers();
