@@ -179,6 +179,8 @@ namespace WebSurge.Core
         private void RunThread(List<HttpRequestData> requests, UserEntry user, DateTime endTime, CancellationToken token)
         {
             using var client = CreateHttpClient(new CookieContainer());
+            if (user != null)
+                requests = requests.Select(r => ApplyUser(r, user)).ToList();
             while (!token.IsCancellationRequested && DateTime.UtcNow < endTime)
             {
                 foreach (var request in requests)
@@ -186,8 +188,7 @@ namespace WebSurge.Core
                     if (token.IsCancellationRequested || DateTime.UtcNow >= endTime)
                         break;
 
-                    var req = user == null ? request : ApplyUser(request, user);
-                    var result = CheckSite(req, client, token);
+                    var result = CheckSite(request, client, token);
                     if (token.IsCancellationRequested && result.IsError)
                         break;
                     RequestWriter.Write(result);
