@@ -45,10 +45,8 @@ public class SessionCommands
         {
             var request = new HttpRequestData { Url = "https://" };
             Model.Requests.Add(request);
-            Model.ActiveRequest = request;
-            Model.Window.RequestEditor.SetRequest(request);
+            EditRequestCommand.Execute(request);
             Model.Window.SessionRequestList.ListRequests.SelectedItem = request;
-            Model.Window.MainContentTabs.SelectedItem = Model.Window.TabRequestEditor;
         });
     }
 
