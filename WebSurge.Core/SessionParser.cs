@@ -52,7 +52,7 @@ namespace WebSurge.Core
                 if (request == null)
                     continue;
 
-                request.Name = TakeHeader(request, NameHeader);
+                request.Name = TakeHeader(request, NameHeader) ?? string.Empty;
                 request.Group = TakeHeader(request, GroupHeader);
                 request.IsActive = TakeHeader(request, InactiveHeader) == null;
                 requests.Add(request);

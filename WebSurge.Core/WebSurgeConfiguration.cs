@@ -34,6 +34,15 @@ namespace WebSurge.Core
 
         public List<string> RecentFiles { get; set; } = new List<string>();
 
+        /// <summary>
+        /// Puts an opened or saved session file at the top of RecentFiles, once
+        /// </summary>
+        public void AddRecentFile(string fileName)
+        {
+            RecentFiles.RemoveAll(f => string.Equals(f, fileName, StringComparison.OrdinalIgnoreCase));
+            RecentFiles.Insert(0, fileName);
+        }
+
         /// <summary>Base URL of the online sign-in and session service</summary>
         public string OnlineServiceUrl { get; set; } = "https://websurgeapi.example/";
 

@@ -31,8 +31,11 @@ namespace WebSurge.Core
         /// <summary>Folder of the application's files</summary>
         public static string ApplicationInstallDirectory { get; set; } = AppContext.BaseDirectory;
 
-        /// <summary>Working folder at startup</summary>
+        /// <summary>Folder of the program, where its Html pages ship</summary>
         public static string InitialStartDirectory { get; set; } = AppContext.BaseDirectory;
+
+        /// <summary>Working folder at startup, the folder the program was launched from</summary>
+        public static string InitialStartupDirectory { get; set; }
 
         public static string WebViewRuntimeVersion { get; set; }
         public static string WebViewSdkVersion { get; set; }

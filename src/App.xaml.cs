@@ -77,7 +77,7 @@ namespace WebSurge
             CommandArgs = CommandArgs.Skip(1).ToArray();
             LaunchPath = Environment.CurrentDirectory;
 
-            wsApp.InitialStartDirectory = Environment.CurrentDirectory;
+            wsApp.InitialStartupDirectory = Environment.CurrentDirectory;
 
             WebSurgeUser.BaseUrl = "https://websurgeapi.example/";
 

@@ -204,6 +204,7 @@ public class FileCommands
                 var parser = new SessionParser();
                 parser.Save(Model.Requests.ToList(), Model.FileName, Model.StressTester.Options);
             }
+            Model.Configuration.AddRecentFile(Model.FileName);
 
             // fake delay so watcher doesn't pick this up
             Model.Window.Dispatcher.Delay(3000, () =>
@@ -297,6 +298,7 @@ public class FileCommands
                 // The new name is stored only after the write succeeds, so later plain saves
                 // target this file and format.
                 Model.FileName = dlg.FileName;
+                Model.Configuration.AddRecentFile(Model.FileName);
                 Model.Window.Statusbar.ShowStatusSuccess("Session file saved.");
               
             }

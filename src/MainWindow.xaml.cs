@@ -304,6 +304,7 @@ namespace WebSurge
             // written out with it later.
             wsApp.Configuration.StressTester = Model.StressTester.Options;
             wsApp.Configuration.LastFileName = Model.FileName;
+            wsApp.Configuration.AddRecentFile(Model.FileName);
 
             // Clearing and resetting the DataContext forces every binding to re-read the model
             // after the request list has been replaced.
@@ -558,9 +559,10 @@ namespace WebSurge
                 Model.Window.Dispatcher.Invoke(() => Model.Window.StressTesterConfiguration.PropertyListPanel.Children[1].Focus(), DispatcherPriority.ApplicationIdle);
             }
 
-            if (sender == ButtonImportSwagger)
+            // the session's configuration is stored in the session file
+            if (sender == MenuEditSessionConfiguration)
             {
-                new SwaggerImportWindow { Owner = this }.ShowDialog();
+                Model.Commands.File.EditSessionCommand.Execute(null);
                 return;
             }
 

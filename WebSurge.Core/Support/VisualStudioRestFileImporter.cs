@@ -31,7 +31,7 @@ namespace WebSurge.Core.Support
                 var request = SessionParser.ParseRequest(block.ToString());
                 if (request != null)
                 {
-                    request.Name = name;
+                    request.Name = name ?? string.Empty;
                     requests.Add(request);
                 }
                 block.Clear();

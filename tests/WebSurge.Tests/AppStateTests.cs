@@ -49,7 +49,10 @@ namespace WebSurge.Tests
             config.LastFileName = "orders.websurge";
             config.StressTester.ThreadCount = 4;
             config.User.AccessToken = "token";
-            config.RecentFiles.Add("orders.websurge");
+            // opening two files and the first one again
+            config.AddRecentFile("orders.websurge");
+            config.AddRecentFile("users.websurge");
+            config.AddRecentFile("orders.websurge");
             wsApp.ApplicationStart();
             Assert.Equal(1, wsApp.InternalUseCount);
 
@@ -59,7 +62,7 @@ namespace WebSurge.Tests
             Assert.Equal("orders.websurge", read.LastFileName);
             Assert.Equal(4, read.StressTester.ThreadCount);
             Assert.Equal("token", read.User.AccessToken);
-            Assert.Equal(new List<string> { "orders.websurge" }, read.RecentFiles);
+            Assert.Equal(new List<string> { "orders.websurge", "users.websurge" }, read.RecentFiles);
 
             // each start is counted
             wsApp.Configuration = read;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using WebSurge.Core;
 using WebSurge.Core.Support;
 using Xunit;
@@ -32,7 +33,7 @@ namespace WebSurge.Tests
             {
                 Assert.Equal(requests[i].HttpVerb, parsed[i].HttpVerb);
                 Assert.Equal(requests[i].Url, parsed[i].Url);
-                Assert.Equal(requests[i].Name, parsed[i].Name);
+                Assert.Equal(requests[i].Name ?? string.Empty, parsed[i].Name);
                 Assert.Equal(requests[i].Group, parsed[i].Group);
                 Assert.Equal(requests[i].IsActive, parsed[i].IsActive);
                 Assert.Equal(requests[i].RequestContent, parsed[i].RequestContent);
@@ -41,6 +42,18 @@ namespace WebSurge.Tests
             Assert.Equal(4, tester.Options.ThreadCount);
             Assert.Equal("http://localhost:5000", tester.Options.SiteBaseUrl);
             Assert.Equal("abc", tester.Options.SessionVariables["token"]);
+        }
+
+        [Fact]
+        public void StartupItemIsFoundAfterRequestsWithoutName()
+        {
+            var session = new SessionParser().Parse("GET /\n" + SessionParser.RequestSeparator +
+                                                     "\nPOST /login\nWebsurge-Request-Name: Login\n");
+            var httpFile = new VisualStudioRestFileImporter().ImportFromFile(null, "GET /\n\n### Login\nPOST /login\n", null);
+
+            // the lookup of MainWindow.OpenFile for "file.websurge:login"
+            foreach (var requests in new[] { session, httpFile })
+                Assert.Equal("/login", requests.First(r => r.Name.ToLower() == "login" || r.Url.ToLower() == "login").Url);
         }
 
         [Fact]
