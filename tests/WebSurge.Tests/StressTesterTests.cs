@@ -116,8 +116,11 @@ namespace WebSurge.Tests
             var tester = new StressTester();
             var requests = new List<HttpRequestData> { new HttpRequestData { Url = server.BaseUrl + "a" } };
 
+            // stops once the first requests have run, however slow the machine is
+            var sent = new TaskCompletionSource();
+            tester.Progress += p => { if (p.RequestsProcessed > 0) sent.TrySetResult(); };
             var run = Task.Run(() => tester.CheckAllSites(requests, 2, 30));
-            await Task.Delay(500);
+            await Task.WhenAny(sent.Task, Task.Delay(20000));
             tester.CancelThreads = true;
 
             var finished = await Task.WhenAny(run, Task.Delay(5000));
