@@ -202,7 +202,7 @@ namespace WebSurge.Core
         /// <summary>
         /// A copy of the request that carries the user's authorization, cookie and headers
         /// </summary>
-        public static HttpRequestData ApplyUser(HttpRequestData request, UserEntry user)
+        public HttpRequestData ApplyUser(HttpRequestData request, UserEntry user)
         {
             var req = HttpRequestData.Copy(request);
             if (!string.IsNullOrEmpty(user.Authorization))
@@ -211,8 +211,14 @@ namespace WebSurge.Core
                 req.AddHeader("Cookie", user.AuthCookie);
             req.ParseHttpHeaders(user.AdditionalHeaders, false);
 
-            // The user's form values replace those of the same name in a form posted to the form's Url
-            foreach (var form in user.HttpForms.Where(f => string.Equals(f.Url, req.Url, StringComparison.OrdinalIgnoreCase)))
+            // The user's form values replace those of the same name in a form post (url-encoded or
+            // multipart) sent to the form's Url
+            var contentType = req.RequestContentType ?? string.Empty;
+            bool isMultipart = contentType.StartsWith(ContentTypes.MultipartForm, StringComparison.OrdinalIgnoreCase);
+            if (!isMultipart && !contentType.StartsWith(ContentTypes.UrlEncodedForm, StringComparison.OrdinalIgnoreCase))
+                return req;
+            var url = GetSentUrl(req.Url);
+            foreach (var form in user.HttpForms.Where(f => string.Equals(GetSentUrl(f.Url), url, StringComparison.OrdinalIgnoreCase)))
             {
                 var variables = req.GetFormVariables();
                 foreach (var variable in form.FormVariables)
@@ -223,8 +229,7 @@ namespace WebSurge.Core
                     else
                         existing.Value = variable.Value;
                 }
-                var contentType = req.RequestContentType ?? ContentTypes.UrlEncodedForm;
-                req.RequestContent = contentType.StartsWith(ContentTypes.MultipartForm, StringComparison.OrdinalIgnoreCase)
+                req.RequestContent = isMultipart
                     ? FormContentParser.GetStringFromMultipartFormVariables(variables, Encoding.UTF8, ContentTypes.GetContentBoundary(contentType))
                     : FormContentParser.GetStringFromUrlEncodedFormVariables(variables);
             }
@@ -306,8 +311,7 @@ namespace WebSurge.Core
         private HttpRequestMessage CreateRequestMessage(HttpRequestData request)
         {
             var vars = Options.SessionVariables;
-            var url = ReplaceSessionVariables(FixupUrl(request.Url), vars);
-            var message = new HttpRequestMessage(new HttpMethod(request.HttpVerb ?? "GET"), url);
+            var message = new HttpRequestMessage(new HttpMethod(request.HttpVerb ?? "GET"), GetSentUrl(request.Url));
             if (Version.TryParse(Options.HttpProtocolVersion, out var version))
                 message.Version = version;
 
@@ -341,6 +345,11 @@ namespace WebSurge.Core
                 text = text.Replace("{{" + variable.Key + "}}", variable.Value);
             return text;
         }
+
+        /// <summary>
+        /// The URL as it is sent: resolved against SiteBaseUrl, with the session variables replaced
+        /// </summary>
+        public string GetSentUrl(string url) => ReplaceSessionVariables(FixupUrl(url), Options.SessionVariables);
 
         /// <summary>
         /// Resolves a relative URL against the session's SiteBaseUrl

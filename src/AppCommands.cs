@@ -458,7 +458,6 @@ namespace WebSurge
                     // The authentication dialog is shown modally with no owner set.
                     var window = new AuthenticationWindow();
                     window.ShowDialog();
-                    Model.Window.ShowSignedInState();
                 },
                 (p, c) => true);
         }

@@ -67,6 +67,8 @@ namespace WebSurge.Windows
         private void AuthenticationWindow_Closed(object sender, EventArgs e)
         {
             _timer?.Dispose();
+            // the title bar follows a sign-in or sign-out made here
+            WindowModel.AppModel.Window.ShowSignedInState();
         }
 
         private void ButtonSignin_Click(object sender, RoutedEventArgs e)

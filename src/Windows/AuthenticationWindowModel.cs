@@ -56,6 +56,11 @@ namespace WebSurge.Windows
         /// </summary>
         public bool IsSignedIn => !string.IsNullOrEmpty(wsApp.Configuration.User.AccessToken);
 
+        /// <summary>
+        /// Name of the configured user; its change is raised together with IsSignedIn's
+        /// </summary>
+        public string Fullname => wsApp.Configuration.User.Fullname;
+
         public bool IsBusy
         {
             get => _isBusy;
@@ -80,6 +85,8 @@ namespace WebSurge.Windows
         internal void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            if (propertyName == nameof(IsSignedIn))
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Fullname)));
         }
 
         protected bool SetField<T>(ref T field, T value, [CallerMemberName] string propertyName = null)

@@ -18,23 +18,23 @@ namespace WebSurge.Windows
 
         /// <summary>
         /// The model is built on Loaded rather than in the constructor because the owning
-        /// UsersWindow can only be found once the control is in the visual tree.
+        /// UsersWindow can only be found once the control is in the visual tree. The window
+        /// selects its first user in its own Loaded event, which WPF raises before this one, so
+        /// UpdateModel builds it then.
         /// </summary>
         private void UserContent_Loaded(object sender, RoutedEventArgs e)
         {
-            Model = new UserContentModel
+            Model ??= new UserContentModel
             {
                 Window = WindowUtilities.FindAnchestor<Window>(this) as UsersWindow,
             };
             DataContext = Model;
         }
 
-        /// <summary>
-        /// Model is only assigned in the Loaded handler, so this must not be called before the
-        /// control has loaded.
-        /// </summary>
         public void UpdateModel(UserEntry user)
         {
+            if (Model == null)
+                UserContent_Loaded(this, null);
             Model.User = user;
 
             DataContext = Model;

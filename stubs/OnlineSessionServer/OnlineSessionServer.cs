@@ -55,7 +55,12 @@ namespace OnlineSessionServer
                 catch (HttpListenerException) { return; }
                 catch (ObjectDisposedException) { return; }
                 try { Handle(context); }
-                catch (Exception ex) { Respond(context, 500, new JObject { ["Message"] = ex.Message }); }
+                catch (Exception ex)
+                {
+                    // the response may already be closed; one failed request doesn't stop the server
+                    try { Respond(context, 500, new JObject { ["Message"] = ex.Message }); }
+                    catch (Exception) { }
+                }
             }
         }
 

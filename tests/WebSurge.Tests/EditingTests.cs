@@ -63,15 +63,15 @@ namespace WebSurge.Tests
 
             Assert.Equal(new[] { "a", "b", "a" }, tester.ThreadUsers.Select(u => u.Id));
             var request = new HttpRequestData { Url = "/" };
-            var asB = StressTester.ApplyUser(request, tester.ThreadUsers[1]);
+            var asB = tester.ApplyUser(request, tester.ThreadUsers[1]);
             Assert.Equal("session=b", asB.GetRequestHeaderValue("Cookie"));
             Assert.Equal("7", asB.GetRequestHeaderValue("X-Tenant"));
             Assert.Empty(request.Headers);
 
             var login = new HttpRequestData { HttpVerb = "POST", Url = "/login", RequestContent = "user=jane&pass=x" };
             login.AddHeader("Content-Type", ContentTypes.UrlEncodedForm);
-            Assert.Equal("user=jane&pass=a%26b", StressTester.ApplyUser(login, tester.ThreadUsers[0]).RequestContent);
-            Assert.Equal(login.RequestContent, StressTester.ApplyUser(login, tester.ThreadUsers[1]).RequestContent);
+            Assert.Equal("user=jane&pass=a%26b", tester.ApplyUser(login, tester.ThreadUsers[0]).RequestContent);
+            Assert.Equal(login.RequestContent, tester.ApplyUser(login, tester.ThreadUsers[1]).RequestContent);
 
             tester.Options.UseCustomUsers = false;
             tester.AssignUsers();

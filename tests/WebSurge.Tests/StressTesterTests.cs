@@ -80,6 +80,28 @@ namespace WebSurge.Tests
         }
 
         [Fact]
+        public void UserFormValuesGoOnlyIntoFormPostsToTheFormUrl()
+        {
+            using var server = new LocalServer();
+            var tester = new StressTester();
+            tester.Options.SiteBaseUrl = server.BaseUrl;
+            tester.Options.UseCustomUsers = true;
+            tester.Options.Users = new List<UserEntry> { new UserEntry { HttpForms = { new HttpFormEntry { Url = server.BaseUrl + "login",
+                FormVariables = { new HttpFormVariable { Key = "user", Value = "alice" } } } } } };
+            var json = new HttpRequestData { HttpVerb = "POST", Url = "/login", RequestContent = "{\"user\":\"jane\"}" };
+            json.AddHeader("Content-Type", "application/json");
+            var form = new HttpRequestData { HttpVerb = "POST", Url = "/login", RequestContent = "user=jane&remember=1" };
+            form.AddHeader("Content-Type", ContentTypes.UrlEncodedForm);
+
+            tester.InitializeTestRun();
+            var results = tester.CheckAllSites(new List<HttpRequestData> { new HttpRequestData { Url = "/login" }, json, form }, 1, 1);
+
+            Assert.Equal("GET /login  ", results.First(r => r.HttpVerb == "GET").ResponseContent);
+            Assert.Equal("POST /login  {\"user\":\"jane\"}", results.First(r => r.RequestContentType == "application/json").ResponseContent);
+            Assert.Equal("POST /login  user=alice&remember=1", results.First(r => r.RequestContentType == ContentTypes.UrlEncodedForm).ResponseContent);
+        }
+
+        [Fact]
         public void ResultsFilterSeparatesErrorsFromSuccesses()
         {
             var results = new List<HttpRequestData>
