@@ -74,12 +74,14 @@ namespace WebSurge.Core
         public bool HeaderExists(string name) => GetRequestHeader(name) != null;
 
         /// <summary>
-        /// Sets a header, replacing one of the same name
+        /// Sets a header, replacing one of the same name; a null value removes it
         /// </summary>
         public void AddHeader(string name, string value)
         {
             var header = GetRequestHeader(name);
-            if (header == null)
+            if (value == null)
+                Headers.Remove(header);
+            else if (header == null)
                 Headers.Add(new HttpRequestHeader { Name = name, Value = value });
             else
                 header.Value = value;
@@ -103,23 +105,20 @@ namespace WebSurge.Core
         }
 
         /// <summary>
-        /// Replaces the headers with "Name: value" lines of text
+        /// Replaces the headers with "Name: value" lines of text. updateEditText false doesn't
+        /// raise HeadersAsEditText, for the headers box that the text is typed in.
         /// </summary>
-        public void ParseHttpHeaders(string headerText, bool clearHeaders = true)
+        public void ParseHttpHeaders(string headerText, bool updateEditText = true)
         {
-            if (clearHeaders)
-                Headers.Clear();
-            if (!string.IsNullOrEmpty(headerText))
+            Headers.Clear();
+            foreach (var line in (headerText ?? string.Empty).Split('\n'))
             {
-                foreach (var line in headerText.Split('\n'))
-                {
-                    int idx = line.IndexOf(':');
-                    if (idx < 1)
-                        continue;
-                    AddHeader(line.Substring(0, idx).Trim(), line.Substring(idx + 1).Trim());
-                }
+                int idx = line.IndexOf(':');
+                if (idx > 0)
+                    Headers.Add(new HttpRequestHeader { Name = line.Substring(0, idx).Trim(), Value = line.Substring(idx + 1).Trim() });
             }
-            OnPropertyChanged(nameof(HeadersAsEditText));
+            if (updateEditText)
+                OnPropertyChanged(nameof(HeadersAsEditText));
         }
 
         /// <summary>
@@ -236,13 +235,6 @@ namespace WebSurge.Core
             copy.Headers = request.Headers.Select(h => new HttpRequestHeader { Name = h.Name, Value = h.Value }).ToList();
             return copy;
         }
-
-        /// <summary>
-        /// Two instances are equal when they hold the same request (same Id)
-        /// </summary>
-        public override bool Equals(object obj) => obj is HttpRequestData other && other.Id == Id;
-
-        public override int GetHashCode() => Id?.GetHashCode() ?? 0;
 
         public override string ToString() => DisplayTitle;
 

@@ -209,7 +209,10 @@ namespace WebSurge.Core
                 req.AddHeader("Authorization", user.Authorization);
             if (!string.IsNullOrEmpty(user.AuthCookie))
                 req.AddHeader("Cookie", user.AuthCookie);
-            req.ParseHttpHeaders(user.AdditionalHeaders, false);
+            var userHeaders = new HttpRequestData();
+            userHeaders.ParseHttpHeaders(user.AdditionalHeaders);
+            foreach (var header in userHeaders.Headers)
+                req.AddHeader(header.Name, header.Value);
 
             // The user's form values replace those of the same name in a form post (url-encoded or
             // multipart) sent to the form's Url

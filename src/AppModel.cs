@@ -39,8 +39,8 @@ namespace WebSurge
             get { return _activeRequest; }
             set
             {
-                // Equals compares through HttpRequestData's own equality, so assigning an equal
-                // object raises no event.
+                // HttpRequestData compares by reference, so only assigning the same object again
+                // raises no event.
                 if (Equals(value, _activeRequest))
                     return;
 

@@ -32,6 +32,25 @@ namespace WebSurge.Tests
         }
 
         [Fact]
+        public void TypedHeadersReplaceTheHeadersWithoutRewritingTheBox()
+        {
+            var request = new HttpRequestData();
+            request.ParseHttpHeaders("X-A: 1\r\nX-B: 2");
+            var raised = new List<string>();
+            request.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
+
+            // as the editor's headers box parses it: X-A renamed to X-Ab, X-B deleted
+            request.ParseHttpHeaders("X-Ab: 1", false);
+
+            Assert.Equal("X-Ab: 1", request.HeadersAsEditText);
+            Assert.Empty(raised);
+
+            // Basic Authentication > Clear
+            request.AddHeader("X-Ab", null);
+            Assert.Empty(request.Headers);
+        }
+
+        [Fact]
         public void BasicAuthenticationEncodesAndDecodes()
         {
             var model = new BasicAuthenticationWindowModel { Username = "jane", Password = "p:ss" };
