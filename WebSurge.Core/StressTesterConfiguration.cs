@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using Newtonsoft.Json;
 
 namespace WebSurge.Core
 {
@@ -29,13 +31,25 @@ namespace WebSurge.Core
 
         /// <summary>
         /// Base URL that relative request URLs (such as /api/orders) are sent to. Also
-        /// replaces the site part of absolute URLs when set.
+        /// replaces the site part of absolute URLs when set. Setting it records it at the top
+        /// of RecentSiteBaseUrlList, in a new list that the dropdown reads again.
         /// </summary>
-        public string SiteBaseUrl { get; set; }
+        public string SiteBaseUrl
+        {
+            get => _siteBaseUrl;
+            set
+            {
+                _siteBaseUrl = value;
+                if (!string.IsNullOrEmpty(value))
+                    RecentSiteBaseUrlList = RecentSiteBaseUrlList.Where(url => url != value).Prepend(value).ToList();
+            }
+        }
+        private string _siteBaseUrl;
 
         /// <summary>
-        /// Recently used site base URLs.
+        /// Recently used site base URLs. A file's list replaces the one that its SiteBaseUrl started.
         /// </summary>
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<string> RecentSiteBaseUrlList { get; set; } = new List<string>();
 
         /// <summary>

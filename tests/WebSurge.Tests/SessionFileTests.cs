@@ -45,6 +45,20 @@ namespace WebSurge.Tests
         }
 
         [Fact]
+        public void SiteBaseUrlIsRecordedOnceAtTheTopOfTheRecentList()
+        {
+            var options = new StressTesterConfiguration { SiteBaseUrl = "http://localhost:5000" };
+            options.SiteBaseUrl = "http://localhost:5001";
+            options.SiteBaseUrl = "http://localhost:5000";
+            Assert.Equal(new[] { "http://localhost:5000", "http://localhost:5001" }, options.RecentSiteBaseUrlList);
+
+            // the session file's options read back the same list
+            var parser = new SessionParser();
+            parser.Parse(parser.ToSessionText(new List<HttpRequestData>(), options));
+            Assert.Equal(options.RecentSiteBaseUrlList, parser.Options.RecentSiteBaseUrlList);
+        }
+
+        [Fact]
         public void StartupItemIsFoundAfterRequestsWithoutName()
         {
             var session = new SessionParser().Parse("GET /\n" + SessionParser.RequestSeparator +
