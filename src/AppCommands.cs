@@ -222,6 +222,11 @@ namespace WebSurge
 
                 Model.Window.Statusbar.ShowStatusProgress("Organizing test run results...");
             });
+            if (results == null)
+            {
+                Model.IsRunning = false;
+                return;
+            }
             dispatcher.Invoke(() =>
             {
                 Model.Window.MainContentTabs.SelectedItem = Model.Window.TabRequestResults;

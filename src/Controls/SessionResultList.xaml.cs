@@ -68,6 +68,8 @@ public partial class SessionResultList : UserControl
 
     public void ClearResults(bool allowAppend = false)
     {
+        // the Results tab may not have been shown yet, so its Loaded event hasn't built the model
+        SessionResultList_Loaded(this, null);
         Model.ResultList = new List<HttpRequestData>();
         // Leaves the results tabs when they are showing so no tab is left displaying cleared
         // results.
