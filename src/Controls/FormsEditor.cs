@@ -20,7 +20,7 @@ namespace WebSurge.Controls
                 if (_model == null)
                 {
                     _model = new FormsEditorModel(this);
-                    DataContext = _model;
+                    GridFormVariables.DataContext = _model;
                 }
                 return _model;
             }
@@ -41,7 +41,8 @@ namespace WebSurge.Controls
             GridFormVariables.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(FormsEditorModel.FormVariables)));
             Content = GridFormVariables;
 
-            Loaded += (s, e) => DataContext = Model;
+            // the control keeps the request editor's DataContext; only its grid binds to its model
+            Loaded += (s, e) => _ = Model;
             // edits are written back into the request body when a row is committed
             GridFormVariables.RowEditEnding += (s, e) =>
                 Dispatcher.InvokeAsync(() => Model.ToRequestContent(), System.Windows.Threading.DispatcherPriority.Background);
