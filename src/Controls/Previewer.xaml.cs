@@ -181,6 +181,11 @@ namespace WebSurge.Controls
             }
             if (documentId == "RequestHeaders")
             {
+                // the request line and the Host and Content-Length lines that the preview shows
+                // aren't headers of the request, unless the user changed them
+                var shownOnly = StringUtils.GetLines(request.ToRequestHttpHeader(true, true, true, null))
+                    .Except(StringUtils.GetLines(request.HeadersAsEditText)).ToList();
+                content = string.Join("\n", StringUtils.GetLines(content).Where(line => !shownOnly.Contains(line)));
                 request.ParseHttpHeaders(content);
             }
             else if (documentId == "RequestContent")
