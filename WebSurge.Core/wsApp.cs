@@ -25,7 +25,8 @@ namespace WebSurge.Core
             public const string PurchaseUrl = WebSiteUrl + "purchase";
             public const string DownloadUrl = WebSiteUrl + "download";
             public const string WebViewInstallerUrl = "https://developer.microsoft.com/en-us/microsoft-edge/webview2/";
-            public const string CaptureDefaultPage = "about:blank";
+            /// <summary>Html/CaptureDisplay.html, on the host that the capture window maps to the Html folder</summary>
+            public const string CaptureDefaultPage = "https://websurge.app/CaptureDisplay.html";
         }
 
         /// <summary>Folder of the application's files</summary>
