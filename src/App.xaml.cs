@@ -161,8 +161,7 @@ namespace WebSurge
             }
 
 
-            // From here on, relative paths such as the Addins folder in assembly resolution
-            // resolve against the install folder.
+            // From here on, relative paths resolve against the install folder.
             Directory.SetCurrentDirectory(wsApp.ApplicationInstallDirectory);
 
             // Load FontAwesome
@@ -279,14 +278,14 @@ namespace WebSurge
             string filename = args.Name.Split(',')[0] + ".dll".ToLower();
             try
             {
-                // Loads relative to the current directory, which is the install folder once
-                // OnStartup has run.
-                return Assembly.LoadFrom(filename);
+                // Loads from the install folder, never from the launch directory that is current
+                // before OnStartup has run.
+                return Assembly.LoadFrom(Path.Combine(wsApp.ApplicationInstallDirectory, filename));
             }
             catch { }
 
             // didn't find it try to find the file in path (Addins folder)
-            string path = FindFileInPath(filename, ".\\Addins");
+            string path = FindFileInPath(filename, Path.Combine(wsApp.ApplicationInstallDirectory, "Addins"));
             if (!string.IsNullOrEmpty(path))
             {
                 try
