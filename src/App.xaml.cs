@@ -220,17 +220,17 @@ namespace WebSurge
         public static void SetTheme(Themes theme = Themes.Refresh,  MetroWindow window = null)
         {
             // Refresh means "use the configured theme". Any theme other than Light gets the dark
-            // color scheme.
+            // theme.
             if (theme == Themes.Refresh)
                 theme = wsApp.Configuration.ApplicationTheme;
 
             if (theme == Themes.Light)
             {
-                ThemeManager.Current.ChangeThemeColorScheme(Current, "Light.Blue");                
+                ThemeManager.Current.ChangeTheme(Current, "Light.Blue");                
             }
             else
             {
-                ThemeManager.Current.ChangeThemeColorScheme(Current, "Dark.Blue");
+                ThemeManager.Current.ChangeTheme(Current, "Dark.Blue");
             }
 
             if (window != null)

@@ -10,9 +10,7 @@ namespace ControlzEx.Theming
 
         public string CurrentTheme { get; private set; }
 
-        public void ChangeTheme(Application app, string themeName) => ChangeThemeColorScheme(app, themeName);
-
-        public void ChangeThemeColorScheme(Application app, string themeName)
+        public void ChangeTheme(Application app, string themeName)
         {
             CurrentTheme = themeName;
             bool dark = themeName.StartsWith("Dark");
