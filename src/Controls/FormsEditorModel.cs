@@ -115,8 +115,9 @@ public class FormsEditorModel : INotifyPropertyChanged
             Request.RequestContent = sb.ToString();
         }
 
-        // StartsWith because the boundary parameter follows the media type in the header.
-        if (Request.RequestContentType.StartsWith(ContentTypes.MultipartForm))
+        // IsMultipart matches the start of the type, which the boundary parameter follows, and
+        // is false for a request with no content type.
+        if (IsMultipart)
         {
             string boundary = ContentTypes.GetContentBoundary(Request.RequestContentType, false);
 
