@@ -137,6 +137,9 @@ public class PreviewerWebViewHandler
         var url = e.Uri.ToString();
         if (url.StartsWith("app://"))
         {
+            // Set first: the navigation reads it as soon as this handler returns or first awaits.
+            e.Cancel = true;
+
             string host = url.Replace("app://", "").Split('/')[0];
 
             var request = AppModel.Current.ActiveRequest;
@@ -243,8 +246,7 @@ public class PreviewerWebViewHandler
                 }
 
                 // The dialog is queued on the window's dispatcher at Background priority, and
-                // Task.Yield defers it further, so this handler can finish and cancel the
-                // navigation first.
+                // Task.Yield defers it further, after the navigation has been cancelled.
                 await Model.Window.Dispatcher.InvokeAsync(async () =>
                 {
                     await Task.Yield();
@@ -272,8 +274,6 @@ public class PreviewerWebViewHandler
                     }
                 }, System.Windows.Threading.DispatcherPriority.Background);
             }
-
-            e.Cancel = true;
         }
     }
 
