@@ -143,10 +143,10 @@ public class RequestCaptureWebViewHandler
                 if (isMultiPart)
                 {
                     var vars = FormContentParser.ParseMultipartContent(stream, null);
-                    // Re-serializes the parts with a fixed boundary so the saved request is text
-                    // with a predictable separator.
+                    // Re-serializes the parts as text with the browser's boundary, which the
+                    // recorded Content-Type header names.
                     requestContent =
-                        FormContentParser.GetStringFromMultipartFormVariables(vars, null, "----WebSurgeFormBoundarylvCSIXiP0WSTB55U");
+                        FormContentParser.GetStringFromMultipartFormVariables(vars, null, ContentTypes.GetContentBoundary(contentType));
                 }      
                 else
                 {
