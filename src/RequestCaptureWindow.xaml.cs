@@ -160,8 +160,8 @@ namespace WebSurge;
         {
             // toggle between only documents or all resources
             Model.OnlyCaptureDocuments = ToolButtonFilter.IsChecked.Value;
-            // This adds filters without removing the previous ones first, so filters from the
-            // earlier mode stay attached next to the new ones.
+            // The earlier mode's filters are removed before the new mode's are added.
+            WebviewHandler.EnableFilters(clearFilters: true);
             WebviewHandler.EnableFilters(clearFilters: false);
         }
     }
