@@ -49,13 +49,13 @@ public partial class SavedRequestWindow : MetroWindow
     public void UpdateRequest(HttpRequestData request)
     {
         request = HttpRequestData.Copy(request);
-        Title = Request.DisplayTitle + " - Saved Request";
+        Title = request.DisplayTitle + " - Saved Request";
 
         // With no web view handler yet, the request is only handed to the previewer. With one, the
         // preview is updated at once.
         if (SavedRequestPreviewer.WebViewHandler == null)
         {
-            SavedRequestPreviewer.RequestToRender = Request;
+            SavedRequestPreviewer.RequestToRender = request;
         }
         else
         {
