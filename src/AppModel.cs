@@ -117,9 +117,8 @@ namespace WebSurge
             {
                 if (_Requests == null)
                 {
-                    // Created on first read, and its item changes are wired to raise RequestCount.
-                    // A collection assigned through the setter does not get this subscription
-                    // here.
+                    // Created on first read, and its item changes are wired to raise RequestCount,
+                    // as the setter wires a collection assigned to it.
                     _Requests = new ObservableCollection<HttpRequestData>(new List<HttpRequestData>());
                     _Requests.CollectionChanged += (p, x) => OnPropertyChanged(nameof(RequestCount));
                 }
@@ -130,6 +129,8 @@ namespace WebSurge
                 if (_Requests == value)
                     return;
                 _Requests = value;
+                if (_Requests != null)
+                    _Requests.CollectionChanged += (p, x) => OnPropertyChanged(nameof(RequestCount));
                 OnPropertyChanged(nameof(Requests));
                 OnPropertyChanged(nameof(RequestCount));
             }
