@@ -57,12 +57,13 @@ namespace WebSurge.Controls
         {
             InitializeComponent();
             Loaded += Previewer_Loaded;
-            var parentWindow = WindowUtilities.FindAnchestor<Window>(this);
-            IsSavedRequestWindow = parentWindow is SavedRequestWindow;
         }
 
         private void Previewer_Loaded(object sender, RoutedEventArgs e)
         {
+            // Only once loaded is the control in its window's visual tree.
+            var parentWindow = WindowUtilities.FindAnchestor<Window>(this);
+            IsSavedRequestWindow = parentWindow is SavedRequestWindow;
             AppModel = AppModel.Current;
             this.DataContext = this;
 
@@ -146,13 +147,13 @@ namespace WebSurge.Controls
 
         public void UpdateFromEditor(string content, string documentId, bool isResult = false)
         {
-            // An "ERROR: " line from the editor has its message text removed up to the first
-            // newline before the content is stored.
+            // A first "ERROR: " line from the editor, up to its newline, is removed before the
+            // content is stored.
             if (!string.IsNullOrEmpty(content) && content.StartsWith("ERROR: "))
             {
                 var errorMessage = StringUtils.ExtractString(content, "ERROR: ", "\n");
                 if (!string.IsNullOrEmpty(errorMessage))
-                    content = content.Replace(errorMessage, "");
+                    content = content.Substring(content.IndexOf('\n') + 1);
             }
 
             var request = AppModel.Current.ActiveRequest;
@@ -201,9 +202,9 @@ namespace WebSurge.Controls
                     var sb = new StringBuilder();
                     foreach (var line in lines)
                     {
-                        // Only the text before and after the first "=" is kept. Values are
-                        // url-encoded, so "name=a b" becomes "name=a+b".
-                        var parts = line.Split("=");
+                        // The line splits at its first "=", and the value keeps any later ones.
+                        // Values are url-encoded, so "name=a b" becomes "name=a+b".
+                        var parts = line.Split("=", 2);
                         if (parts.Length == 0)
                             continue;
 
