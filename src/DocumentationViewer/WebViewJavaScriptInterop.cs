@@ -41,14 +41,12 @@ namespace WebSurge.DocumentationViewer
 
             await WebBrowser.CoreWebView2.ExecuteScriptAsync(javaScript);
 
-            // A null value is turned into an empty string before it is sent to the editor.
-            if (InitialValue == null)
-                InitialValue = string.Empty;
-
+            // A null value means the first load has set the content already, so a later load
+            // leaves the editor's content alone.
             await Dispatcher.CurrentDispatcher.InvokeAsync( async () =>
             {
-                
-                await JsInterop.SetValue(InitialValue, 0, false);
+                if (InitialValue != null)
+                    await JsInterop.SetValue(InitialValue, 0, false);
 
                 // avoid re-initializing as this could trigger a double reload
                 InitialValue = null;
