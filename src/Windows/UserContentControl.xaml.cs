@@ -70,6 +70,8 @@ namespace WebSurge.Windows
                 return;
 
             Model.User.HttpForms.Remove(user);
+            // the removed form is no longer the one that new form variables go to
+            Model.SelectedHttpFormEntry = null;
             RebindModel();
         }
 
@@ -142,8 +144,10 @@ namespace WebSurge.Windows
 
             RebindModel();
 
+            // the item now at the index is selected, or the last one when the index is past the end
             if (index >= Model.SelectedHttpFormEntry.FormVariables.Count)
-                FormVariableList.SelectedIndex = index;
+                index = Model.SelectedHttpFormEntry.FormVariables.Count - 1;
+            FormVariableList.SelectedIndex = index;
         }
     }
 }
