@@ -241,7 +241,7 @@ public class FileCommands
                 folder = Path.GetDirectoryName(Model.FileName);
             }
             else if (!string.IsNullOrEmpty(wsApp.Configuration.LastFolderPath))
-                folder = Path.GetDirectoryName(wsApp.Configuration.LastFolderPath);
+                folder = wsApp.Configuration.LastFolderPath;
             else if (!string.IsNullOrEmpty(wsApp.Configuration.LastFileName))
                 folder = Path.GetDirectoryName(wsApp.Configuration.LastFileName);
 
