@@ -256,7 +256,7 @@ namespace WebSurge.Windows
             RadioRawSwaggerJson.IsChecked = true;
     
             var json = TextRawSwaggerJson.Text;
-            if (IsValidSwaggerJson(json))
+            if (!IsValidSwaggerJson(json))
             {
                 TextRawSwaggerJson.Background = Brushes.MistyRose;
                 return;
