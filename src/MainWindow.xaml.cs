@@ -422,7 +422,10 @@ namespace WebSurge
                         Model.Window.Statusbar.ShowStatusSuccess("Session has been updated from " + Model.FileName);
                     }, DispatcherPriority.ApplicationIdle);
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    Model.Window.Statusbar.ShowStatusError("Session couldn't be updated from " + Model.FileName + ": " + ex.Message);
+                }
                 ;
             });
         }
