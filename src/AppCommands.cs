@@ -174,7 +174,8 @@ namespace WebSurge
 
                     Model.Window.Statusbar.ShowStatusProgress("Checking sites...");
 
-                    // hook up events
+                    // hook up events, once however many runs there are
+                    Model.StressTester.Progress -= Model.Window.TestProgressDisplay.Update;
                     Model.StressTester.Progress += Model.Window.TestProgressDisplay.Update;
 
                     Model.StressTester.IsRunning = true;
