@@ -48,10 +48,9 @@ public class WindowsNotifications : IDisposable
     public void ShowNotification(string title, string text,
         ToolTipIcon messageIcon = ToolTipIcon.Info)
     {
-        // The default icon is loaded by a relative file name, so it resolves against the current
-        // directory.
+        // The default icon is the one the application ships in its install folder.
         if (TitleIcon == null)
-            TitleIcon = new Icon("MarkdownMonster.ico",
+            TitleIcon = new Icon(System.IO.Path.Combine(AppContext.BaseDirectory, "websurge.ico"),
                 new Size(32, 32));
 
         if (Timeout < 1)
@@ -67,8 +66,8 @@ public class WindowsNotifications : IDisposable
 
         Instance.Icon = TitleIcon;
         Instance.Visible = true;
-        // Pads the tooltip to at least 63 characters; longer titles are not shortened.
-        Instance.Text = title?.PadRight(63);
+        // The tooltip takes at most 63 characters; a longer title is cut there.
+        Instance.Text = title?.Length > 63 ? title.Substring(0, 63) : title;
         Instance.BalloonTipIcon = messageIcon;
         Instance.BalloonTipTitle = title;
         Instance.BalloonTipText = text;
