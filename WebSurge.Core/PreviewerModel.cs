@@ -67,7 +67,7 @@ namespace WebSurge.Controls
         /// Builds the display model from a request. Edit rights depend on whether it is a result
         /// and on the active request.
         /// </summary>
-        public static PreviewerModel IntializeFromRequest(HttpRequestData request, StressTesterConfiguration options, HttpRequestData activeRequest)
+        public static PreviewerModel InitializeFromRequest(HttpRequestData request, StressTesterConfiguration options, HttpRequestData activeRequest)
         {
             var model = new PreviewerModel();
 

@@ -62,7 +62,7 @@ namespace WebSurge.Controls
         private void Previewer_Loaded(object sender, RoutedEventArgs e)
         {
             // Only once loaded is the control in its window's visual tree.
-            var parentWindow = WindowUtilities.FindAnchestor<Window>(this);
+            var parentWindow = WindowUtilities.FindAncestor<Window>(this);
             IsSavedRequestWindow = parentWindow is SavedRequestWindow;
             AppModel = AppModel.Current;
             this.DataContext = this;

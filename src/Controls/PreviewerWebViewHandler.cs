@@ -52,7 +52,7 @@ public class PreviewerWebViewHandler
     {
         get
         {
-            var window = WebSurge.Windows.WindowUtilities.FindAnchestor<Window>(WebBrowser);
+            var window = WebSurge.Windows.WindowUtilities.FindAncestor<Window>(WebBrowser);
             if (window is SavedRequestWindow)
                 return true;
 
@@ -331,7 +331,7 @@ public class PreviewerWebViewHandler
         
         var request = Previewer.RequestToRender;
 
-        PreviewerModel model = PreviewerModel.IntializeFromRequest(request, Model.StressTester.Options, Model.ActiveRequest);
+        PreviewerModel model = PreviewerModel.InitializeFromRequest(request, Model.StressTester.Options, Model.ActiveRequest);
 
         model.IsReadOnly = IsReadOnly;
         // Read-only views always render as results.

@@ -26,7 +26,7 @@ namespace WebSurge.Windows
         {
             Model ??= new UserContentModel
             {
-                Window = WindowUtilities.FindAnchestor<Window>(this) as UsersWindow,
+                Window = WindowUtilities.FindAncestor<Window>(this) as UsersWindow,
             };
             DataContext = Model;
         }

@@ -11,7 +11,7 @@ namespace WebSurge.Windows
     public static class WindowUtilities
     {
         /// <summary>The nearest ancestor of the given type in the visual tree, or null</summary>
-        public static T FindAnchestor<T>(DependencyObject current) where T : DependencyObject
+        public static T FindAncestor<T>(DependencyObject current) where T : DependencyObject
         {
             while (current != null)
             {

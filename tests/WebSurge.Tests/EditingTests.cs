@@ -106,7 +106,7 @@ namespace WebSurge.Tests
             var request = new HttpRequestData { HttpVerb = "POST", Url = server.BaseUrl + "api", RequestContent = "{\"a\":1}" };
             request.ParseHttpHeaders("Content-Type: application/json\r\nX-Response-Type: application/problem+json; charset=utf-8");
 
-            var json = JObject.Parse(PreviewerModel.IntializeFromRequest(tester.CheckSite(request), tester.Options, request).ToJson());
+            var json = JObject.Parse(PreviewerModel.InitializeFromRequest(tester.CheckSite(request), tester.Options, request).ToJson());
             Assert.Equal("json", (string) json["ResponseContentType"]);
             Assert.Equal(JObject.Parse("{\"a\":1}").ToString(), (string) json["ResponseContent"]);
             Assert.Equal("200", (string) json["StatusCode"]);
@@ -116,13 +116,13 @@ namespace WebSurge.Tests
 
             request.ParseHttpHeaders("X-Response-Type: text/html");
             request.RequestContent = "<p>{{name}}</p>";
-            var html = PreviewerModel.IntializeFromRequest(tester.CheckSite(request), tester.Options, request);
+            var html = PreviewerModel.InitializeFromRequest(tester.CheckSite(request), tester.Options, request);
             Assert.Equal("html", html.ResponseContentType);
             Assert.Equal("<p>{{name}}</p>", html.ResponseContent);
             Assert.Equal("15 bytes", html.ResponseLength);
             Assert.False(html.CanEditContent);
 
-            var unsent = PreviewerModel.IntializeFromRequest(new HttpRequestData { Url = "/", StatusCode = "404" }, tester.Options, null);
+            var unsent = PreviewerModel.InitializeFromRequest(new HttpRequestData { Url = "/", StatusCode = "404" }, tester.Options, null);
             Assert.True(unsent.StatusWarning);
             Assert.True(unsent.CanEditHeaders);
 
