@@ -36,7 +36,7 @@ namespace WebSurge
         private RegisterDialog RegisterDialog { get; set; }
 
         
-        public SavedRequestWindow SavededRequestWindow { get; set; }
+        public SavedRequestWindow SavedRequestWindow { get; set; }
 
         private bool ForceClose = false;
         
@@ -490,8 +490,8 @@ namespace WebSurge
         {
             // A captured request takes priority over the active one.
             var request = Model.CapturedRequest ?? Model.ActiveRequest;
-            SavededRequestWindow = new SavedRequestWindow(request);
-            SavededRequestWindow.Show();
+            SavedRequestWindow = new SavedRequestWindow(request);
+            SavedRequestWindow.Show();
         }
     }
 }

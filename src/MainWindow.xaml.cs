@@ -244,7 +244,7 @@ namespace WebSurge
         }
 
         private WebSurge.Licensing.RegisterDialog RegisterDialog { get; set; }
-        public SavedRequestWindow SavededRequestWindow { get; set; }
+        public SavedRequestWindow SavedRequestWindow { get; set; }
         /// <summary>
         /// When true, watcher_Changed returns at once, so writes to the session file do not reload
         /// the request list.
@@ -607,8 +607,8 @@ namespace WebSurge
                 return;
             }
 
-            SavededRequestWindow = new SavedRequestWindow(req);
-            SavededRequestWindow.Show();
+            SavedRequestWindow = new SavedRequestWindow(req);
+            SavedRequestWindow.Show();
         }
 
     }
