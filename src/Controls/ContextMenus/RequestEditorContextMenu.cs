@@ -54,7 +54,6 @@ namespace WebSurge.Controls.ContextMenus
         /// vs an editable request panel
         /// </summary>
         public bool IsSavedRequestViewer { get; }
-        bool IsSavedRequestView;
 
         /// <summary>
         /// Creates the context menu for the request editor.
@@ -67,7 +66,6 @@ namespace WebSurge.Controls.ContextMenus
         public RequestEditorContextMenu(RequestEditor editor, System.Windows.Controls.Control sourceControl, bool isHtmlView = false, bool isSavedRequestViewer = false)
         {
             IsSavedRequestViewer = isSavedRequestViewer;
-            IsSavedRequestView = isSavedRequestViewer;
             IsHtmlView = isHtmlView;
             Editor = editor;
             SourceControl = sourceControl;
@@ -159,7 +157,7 @@ namespace WebSurge.Controls.ContextMenus
                 {
                     Header = "Print Request",
                     Command = Model.AppModel.Commands.Session.PrintRequestCommand,
-                    CommandParameter = IsSavedRequestView ? "SavedRequestViewer" : "",
+                    CommandParameter = IsSavedRequestViewer ? "SavedRequestViewer" : "",
                     InputGestureText = "ctrl-p"
                 };
                 m.Items.Add(menuItem);
