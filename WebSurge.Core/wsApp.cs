@@ -29,11 +29,8 @@ namespace WebSurge.Core
             public const string CaptureDefaultPage = "https://websurge.app/CaptureDisplay.html";
         }
 
-        /// <summary>Folder of the application's files</summary>
+        /// <summary>Folder of the application's files, where its Html pages ship</summary>
         public static string ApplicationInstallDirectory { get; set; } = AppContext.BaseDirectory;
-
-        /// <summary>Folder of the program, where its Html pages ship</summary>
-        public static string InitialStartDirectory { get; set; } = AppContext.BaseDirectory;
 
         /// <summary>Working folder at startup, the folder the program was launched from</summary>
         public static string InitialStartupDirectory { get; set; }

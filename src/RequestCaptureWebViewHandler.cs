@@ -68,7 +68,7 @@ public class RequestCaptureWebViewHandler
 
         // Starting html document
 
-        string htmlPath = Path.Combine(wsApp.InitialStartDirectory, "Html");
+        string htmlPath = Path.Combine(wsApp.ApplicationInstallDirectory, "Html");
 
         // set up navigation events & filters
         WebBrowser.CoreWebView2.NavigationStarting += (sender, e) =>

@@ -25,7 +25,7 @@ namespace WebSurge;
         /// <summary>
         /// Display Element for Markdown documents
         /// </summary>
-        internal static string STR_INITIAL_URL = Path.Combine(wsApp.InitialStartDirectory, "Html", "CaptureDisplay.html");
+        internal static string STR_INITIAL_URL = Path.Combine(wsApp.ApplicationInstallDirectory, "Html", "CaptureDisplay.html");
 
         private StatusbarHelper Statusbar { get; }
 

@@ -44,7 +44,7 @@ public class ResultsViewerWebViewHandler
             var environment = await Westwind.WebView.Wpf.CachedWebViewEnvironment.Current.GetEnvironmentAsync();
             await _webBrowser.EnsureCoreWebView2Async(environment);
             _webBrowser.CoreWebView2.SetVirtualHostNameToFolderMapping("resultshost.example",
-                Path.Combine(wsApp.InitialStartDirectory, "Html"), CoreWebView2HostResourceAccessKind.Allow);
+                Path.Combine(wsApp.ApplicationInstallDirectory, "Html"), CoreWebView2HostResourceAccessKind.Allow);
             _webBrowser.CoreWebView2.DOMContentLoaded += (o, a) => _loaded.TrySetResult(true);
             _webBrowser.Source = new System.Uri("https://resultshost.example/TestResults.html?" +
                                                 wsApp.Configuration.ApplicationTheme.ToString().ToLower());

@@ -56,9 +56,9 @@ namespace WebSurge.DocumentationViewer
             Loaded += async (s, e) =>
             {
                 await PreviewHandler.IsInitializedCompletionSource.Task;
-                WebBrowser.Source = new Uri(Path.Combine(wsApp.InitialStartDirectory, "Html", "DocumentationPreview.html"));
+                WebBrowser.Source = new Uri(Path.Combine(wsApp.ApplicationInstallDirectory, "Html", "DocumentationPreview.html"));
                 await EditorHandler.IsInitializedCompletionSource.Task;
-                EditorBrowser.Source = new Uri(Path.Combine(wsApp.InitialStartDirectory, "Html", "DocumentationEditor.html"));
+                EditorBrowser.Source = new Uri(Path.Combine(wsApp.ApplicationInstallDirectory, "Html", "DocumentationEditor.html"));
             };
         }
 
