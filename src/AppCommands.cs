@@ -354,7 +354,7 @@ namespace WebSurge
                                 {
                                     // The theme in effect before the re-read is kept so a change
                                     // made in the file can be detected.
-                                    var pos = wsApp.Configuration.ApplicationTheme;
+                                    var previousTheme = wsApp.Configuration.ApplicationTheme;
 
                                     wsApp.Configuration.Read();
                                     // The re-read settings are applied to the window before the
@@ -370,7 +370,7 @@ namespace WebSurge
                                     // The restart prompt appears only when the theme value in the
                                     // file actually changed. Answering Yes shuts the application
                                     // down and then launches WebSurge.exe.
-                                    if (wsApp.Configuration.ApplicationTheme != pos &&
+                                    if (wsApp.Configuration.ApplicationTheme != previousTheme &&
                                         System.Windows.MessageBox.Show(Model.Window,
                                         "The Application Theme has been changed.\n\n" +
                                         "Changing the application theme requires restarting the application.\n\n" +

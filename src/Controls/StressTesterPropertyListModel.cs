@@ -323,14 +323,14 @@ namespace WebSurge.Controls
                         // dictionaries. These are edited in the JSON file, not in the panel.
                         if (val is IDictionary<string, string>)
                         {
-                            var whenPristine = new Button
+                            var editInJsonButton = new Button
                             {
                                 Content = "Please edit this list of values in the JSON file",
                                 FontWeight = FontWeights.SemiBold,
                                 Margin = new Thickness(10, 2, 0, 5),
                             };
-                            whenPristine.SetResourceReference(Button.StyleProperty, "LinkButtonStyle");
-                            panel.Children.Add(whenPristine);
+                            editInJsonButton.SetResourceReference(Button.StyleProperty, "LinkButtonStyle");
+                            panel.Children.Add(editInJsonButton);
                         }
 
 
@@ -361,10 +361,10 @@ namespace WebSurge.Controls
 
                                 var setVal = Enum.Parse(objType, kv.Key);
 
-                                var parentObj = cb.Tag.GetType()
+                                var property = cb.Tag.GetType()
                                     .GetProperty(item.Property.Name, BindingFlags.Public | BindingFlags.Instance);
 
-                                parentObj.SetValue(cb.Tag, setVal);
+                                property.SetValue(cb.Tag, setVal);
 
                                 // Called from the UI thread, Invoke on the current dispatcher runs
                                 // the delegate at once and synchronously.

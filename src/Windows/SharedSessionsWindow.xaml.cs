@@ -73,10 +73,10 @@ public partial class SharedSessionsWindow : MetroWindow
     {
         Status.ShowStatusProgress("Loading Sessions...");
         var parser = new OnlineSessionParser();
-        SessionListResult lines = await parser.GetSessionsForUser(Model.AppModel.Configuration.User.UserId);
+        SessionListResult sessions = await parser.GetSessionsForUser(Model.AppModel.Configuration.User.UserId);
         // A null result means the request failed. The window closes before re-authentication, so
         // the reopened session dialog starts over from a new window.
-        if (lines == null)
+        if (sessions == null)
         {
             AppModel.Current.Window.Statusbar.ShowStatusError(parser.ErrorMessage);
             Close();
@@ -92,8 +92,8 @@ public partial class SharedSessionsWindow : MetroWindow
 
         // Both collections are replaced whole, so a refresh drops any earlier items and edits
         // rather than merging with them.
-        Model.Sessions = new ObservableCollection<SessionDisplayListItem>(lines.Sessions);
-        Model.SharedSessions = new ObservableCollection<SessionDisplayListItem>(lines.SharedSessions);
+        Model.Sessions = new ObservableCollection<SessionDisplayListItem>(sessions.Sessions);
+        Model.SharedSessions = new ObservableCollection<SessionDisplayListItem>(sessions.SharedSessions);
 
         Status.ShowStatusSuccess("Sessions loaded.");
     }
@@ -321,18 +321,18 @@ public partial class SharedSessionsWindow : MetroWindow
         // The list is resolved from the item container so one handler can serve both lists. Which
         // list it came from decides the flag passed to the context menu and the edit state.
         var list = ItemsControl.ItemsControlFromItemContainer(listViewItem) as ListView;
-        var ownerSession = list == ListSharedSessions;
+        var isSharedSession = list == ListSharedSessions;
         var item = listViewItem?.DataContext as SessionDisplayListItem;
         if (item == null)
             return;
 
         // The menu is created before the fields change, but it is shown only after they hold the
         // clicked item's values.
-        var ctx = new SharedSessionListContextMenu(listViewItem, this, !ownerSession);
+        var ctx = new SharedSessionListContextMenu(listViewItem, this, !isSharedSession);
 
         Model.SessionId = item.Id;
         Model.SessionName = item.SessionName;
-        if (ownerSession)
+        if (isSharedSession)
         {
             Model.AllowedUsers = null;
         }
@@ -341,7 +341,7 @@ public partial class SharedSessionsWindow : MetroWindow
             Model.AllowedUsers = item.AllowedUsers;
         }
 
-        Model.CanEditName = !ownerSession;
+        Model.CanEditName = !isSharedSession;
         
         ctx.ShowContextMenu();
     }
