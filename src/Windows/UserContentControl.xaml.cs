@@ -54,22 +54,22 @@ namespace WebSurge.Windows
             DataContext = Model;
         }
 
-        private void HttpFormVariableList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void UrlList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var user = UrlList.SelectedItem as HttpFormEntry;
-            if (user == null)
+            var formEntry = UrlList.SelectedItem as HttpFormEntry;
+            if (formEntry == null)
                 return;
 
-            Model.SelectedHttpFormEntry = user;
+            Model.SelectedHttpFormEntry = formEntry;
         }
 
         private void UrlDeleteButton_Click(object sender, RoutedEventArgs e)
         {
-            var user = UrlList.SelectedItem as HttpFormEntry;
-            if (user == null)
+            var formEntry = UrlList.SelectedItem as HttpFormEntry;
+            if (formEntry == null)
                 return;
 
-            Model.User.HttpForms.Remove(user);
+            Model.User.HttpForms.Remove(formEntry);
             // the removed form is no longer the one that new form variables go to
             Model.SelectedHttpFormEntry = null;
             RebindModel();
