@@ -150,13 +150,13 @@ public class PreviewerWebViewHandler
             
             if (host == "test")
             {
-                void ToggleSessionState()
+                void RunTestRequest()
                 {
                     Model.Commands.Session.TestRequestCommand.Execute(request);
                     Model.Window.Dispatcher.Invoke(() => Model.Window.Activate());
                 }
 
-                ToggleSessionState();
+                RunTestRequest();
             }
 
             if (host == "copyrequest" && request != null)

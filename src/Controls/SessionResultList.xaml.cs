@@ -112,7 +112,7 @@ public partial class SessionResultList : UserControl
         }
     }
 
-    private void ListRequests_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    private void ListResults_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         var req = ListResults.SelectedItem as HttpRequestData;
         if (req == null)

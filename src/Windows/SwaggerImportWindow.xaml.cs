@@ -65,7 +65,7 @@ namespace WebSurge.Windows
             }
             else if (Model.Mode == "RawText")
             {
-                success = ImportFromClipboard();
+                success = ImportFromRawText();
             }
 
             if (success)
@@ -109,7 +109,7 @@ namespace WebSurge.Windows
             return true;
         }
 
-        private bool ImportFromClipboard()
+        private bool ImportFromRawText()
         {
             if (string.IsNullOrEmpty(Model.RawSwaggerJson))
             {
