@@ -142,9 +142,7 @@ namespace WebSurge.Controls
         {
             // The serialized JSON is injected into the browser view. Property names here must
             // match what the page script reads.
-            var TString = JsonSerializationUtils.Serialize(this, false, true, false);
-
-            return TString;
+            return JsonSerializationUtils.Serialize(this, false, true, false);
         }
 
         public static string xGetSimpleContentTypeString(string? contentType)

@@ -261,9 +261,8 @@ namespace WebSurge
                 // The report model and the requests-per-second data both read the same
                 // RequestWriter and run concurrently; WhenAll waits for both before their results
                 // are used.
-                var html = Model.StressTester.ResultsParser.GetResultReportModel(Model.StressTester.RequestWriter,
+                return Model.StressTester.ResultsParser.GetResultReportModel(Model.StressTester.RequestWriter,
                     Model.StressTester.TimeTakenForLastRunMs, Model.StressTester.ThreadsUsed);
-                return html;
             });
             var t2 = Task.Run(() =>
             {

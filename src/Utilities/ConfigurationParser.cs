@@ -20,14 +20,7 @@ public class ConfigurationParser
             ParseDescriptionAttributes = false
         };
 
-        
-        var obj = parser.ParseObject(appConfigType,false);
-        if (obj == null)
-        {
-            return null;
-        }
-
-        return obj;
+        return parser.ParseObject(appConfigType,false);
     }
 
     public List<ConfigurationPropertyItem> FindProperty(string textToFind, DotnetObject obj)

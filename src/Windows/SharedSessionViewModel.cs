@@ -126,9 +126,8 @@ public class SharedSessionViewModel : INotifyPropertyChanged
         var onlineParser = new OnlineSessionParser();
         // Sends only the id and new name in a fresh item; items already in Sessions or
         // SharedSessions are not changed here.
-        var uploadItem =  await onlineParser.UpdateSessionName(
+        await onlineParser.UpdateSessionName(
             new SessionDisplayListItem() { Id = id, SessionName = sessionName });
-        return;
 
     }
 

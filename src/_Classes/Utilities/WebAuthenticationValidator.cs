@@ -46,7 +46,7 @@ public class WebAuthenticationValidator
             return null;
         }
 
-        var user = new WebSurgeUser
+        return new WebSurgeUser
         {
             UserId = tokenInfo.User.Id,
             AccessToken = tokenInfo.Token,
@@ -56,8 +56,6 @@ public class WebAuthenticationValidator
             LicensedSku = tokenInfo.User.LicensedSku,
             TokenExpiresOn = tokenInfo.Expiration
         };
-        
-        return user;
     }
 
     public bool ValidateUserToken(string userToken)
