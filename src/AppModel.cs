@@ -119,7 +119,7 @@ namespace WebSurge
                 {
                     // Created on first read, and its item changes are wired to raise RequestCount,
                     // as the setter wires a collection assigned to it.
-                    _Requests = new ObservableCollection<HttpRequestData>(new List<HttpRequestData>());
+                    _Requests = new ObservableCollection<HttpRequestData>();
                     _Requests.CollectionChanged += (p, x) => OnPropertyChanged(nameof(RequestCount));
                 }
                 return _Requests;

@@ -219,9 +219,7 @@ namespace WebSurge
         /// </summary>
         internal void RestoreSettings()
         {
-            WebSurgeConfiguration conf = Model.Configuration;
-            
-            WindowSettings settings = conf.WindowSettings;
+            WindowSettings settings = Model.Configuration.WindowSettings;
             
             // Values are applied as stored; RestoreSettings does no range checks, so a position
             // left on a removed monitor is only corrected later by FixMonitorPosition.
@@ -279,10 +277,9 @@ namespace WebSurge
             {
                 // Visual Studio REST client import
                 Model.StressTester.Options.SessionVariables.Clear();
-                var options = Model.StressTester.Options;
 
                 var importer = new VisualStudioRestFileImporter();
-                requests = importer.ImportFromFile(Model.FileName, null, options);
+                requests = importer.ImportFromFile(Model.FileName, null, Model.StressTester.Options);
             }
             else
             {

@@ -41,11 +41,10 @@ public partial class SessionResultList : UserControl
         IEnumerable<HttpRequestData> reqs = ResultsParser.FilterResults(results, selection);
   
         var filteredResults = new ObservableCollection<HttpRequestData>(reqs);
-        var filteredCount = filteredResults.Count;
 
         ListResults.ItemsSource = filteredResults;
 
-        Model.FilteredResultListCount = filteredCount;
+        Model.FilteredResultListCount = filteredResults.Count;
         Model.ResultListCount = results.Count;
         if(selection != "All Requests")
             Model.RequestFilterSelection = selection;

@@ -69,7 +69,6 @@ namespace WebSurge.Controls
         {
             object instance = null;
             Brush brush = Brushes.LightSteelBlue;
-            Brush fillBrush = Brushes.LightSlateGray;
 
             instance = AppModel.StressTester.Options;
             // With no options there is nothing to bind to, and the panel is left as it was.
@@ -312,10 +311,9 @@ namespace WebSurge.Controls
 
                 else if (item.Property.Type != "bool")
                 {
-                    var obj = instance;
                     Type objType;
 
-                    object? val = ReflectionUtils.GetProperty(obj, item.Property.Name);
+                    object? val = ReflectionUtils.GetProperty(instance, item.Property.Name);
                     if (val != null)
                     {
                         objType = val.GetType();
@@ -351,7 +349,7 @@ namespace WebSurge.Controls
                                 combo.SelectedItem = enumList.First(kv => kv.Key == val.ToString());
                             // The options instance is kept in Tag so the handler can set the
                             // property on it through reflection.
-                            combo.Tag = obj;
+                            combo.Tag = instance;
                             combo.SelectionChanged += (s, a) =>
                             {
                                 var cb = s as ComboBox;

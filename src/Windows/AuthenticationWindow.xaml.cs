@@ -238,14 +238,12 @@ namespace WebSurge.Windows
 
         private void Link_UrlNavigation(object sender, RequestNavigateEventArgs e)
         {
-            var uri = e.Uri;
-            ShellUtils.GoUrl(uri.ToString());
+            ShellUtils.GoUrl(e.Uri.ToString());
         }
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            var link = e.Uri.ToString();
-            ShellUtils.OpenUrl(link);
+            ShellUtils.OpenUrl(e.Uri.ToString());
         }
 
         private void CopyUserId_MouseDown(object sender, MouseButtonEventArgs e)

@@ -52,7 +52,7 @@ public class StatusCodeToIconConverter : IValueConverter
             if (code.CompareTo("500") > -1)
                 return System.Windows.Media.Brushes.Red;
 
-            return System.Windows.Media.Brushes.Yellow; ;
+            return System.Windows.Media.Brushes.Yellow;
         }
         return value;
     }
