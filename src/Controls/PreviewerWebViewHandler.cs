@@ -321,7 +321,7 @@ public class PreviewerWebViewHandler
     }
 
     /// <summary>
-    /// Updates the document with rdnoew content
+    /// Updates the document with new content
     /// </summary>
     public void UpdatePreviewInternal()
     {

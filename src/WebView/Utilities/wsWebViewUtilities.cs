@@ -44,7 +44,7 @@ public class wsWebViewUtilities
             // which selects the "not installed" dialog text below.
             webviewRuntimeVersion = new Version(currVersion);
 
-            // we don't allow older versions that are behind the Microsoft.WebView.Web2.Core SDK.
+            // we don't allow older versions that are behind the Microsoft.Web.WebView2.Core SDK.
             if (!wsApp.Configuration.ApplicationUpdates.IgnoreWebViewVersionMismatch)
             {
                 assemblyWebView2CoreVersion = typeof(CoreWebView2Environment).Assembly.GetName().Version;
