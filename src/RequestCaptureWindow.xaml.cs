@@ -23,7 +23,7 @@ namespace WebSurge;
     {
         
         /// <summary>
-        /// Display Element for Markdown documents
+        /// Start page of the capture browser
         /// </summary>
         internal static string STR_INITIAL_URL = Path.Combine(wsApp.ApplicationInstallDirectory, "Html", "CaptureDisplay.html");
 

@@ -14,7 +14,7 @@ namespace WebSurge.Controls;
 
 public class FormsEditorModel : INotifyPropertyChanged
 {
-    public FormsEditor Window { get; set; }
+    public FormsEditor Editor { get; set; }
 
     public RequestEditorModel RequestEditorModel { get; set; }
 
@@ -24,12 +24,12 @@ public class FormsEditorModel : INotifyPropertyChanged
     private ObservableCollection<HttpFormVariable> _formVariables;
 
     /// <summary>
-    /// Pass the model to Windows
+    /// Pass the model to the forms editor
     /// </summary>
-    /// <param name="window"></param>
-    public FormsEditorModel(FormsEditor window)
+    /// <param name="editor"></param>
+    public FormsEditorModel(FormsEditor editor)
     {
-        Window = window;
+        Editor = editor;
         RequestEditorModel = AppModel.Window.RequestEditor.Model;
     }
 
